@@ -216,6 +216,16 @@ public sealed class PlayerConnection : System.IDisposable {
     /// the environment variable is set. Each request is limited to an 8-second timeout.
     /// </summary>
     public PlayerConnection(string address,string file) { var endpoint=ValidatedHttp.Endpoint(address); this.endpoint=endpoint; credential=file; http=ValidatedHttp.Client(endpoint,TimeSpan.FromSeconds(8),Environment.GetEnvironmentVariable("ZENVORIX_TLS_LAB_CA_FILE")); }
+    /// <summary>
+    /// For the startup report: the server this connection speaks to; the last request's outcome,
+    /// "idle", "ok" or "failed" with its message; and what the last reply's headers stated.
+    /// </summary>
+    public string Identity=>endpoint.Authority;
+    public string State{get;private set;}="idle";
+    public string Error{get;private set;}="";
+    public string Browsing{get;private set;}="";
+    public bool DebateStartLockChecked{get;private set;}
+    public bool ReleaseIntegrityOk{get;private set;}
     public System.Threading.Tasks.Task<System.Text.Json.JsonElement> Account(System.Threading.CancellationToken ct) => Request("play/account",null,ct);
     /// <summary>
     /// Each call gets a new operation GUID, so two identical commands remain distinct requests. A
@@ -223,6 +233,7 @@ public sealed class PlayerConnection : System.IDisposable {
     /// </summary>
     public System.Threading.Tasks.Task<System.Text.Json.JsonElement> Command(long sequence,string kind,long target,int x,int y,string action,string name,string mode,bool confirm,long round,System.Threading.CancellationToken ct,object drawing=null,string part="torso",long sheetId=0,System.Collections.Generic.IEnumerable<long> targets=null,object cosmetics=null,object filter=null,object trade=null,object build=null,object theft=null)=>Request("play/command",new{kind,operation=Guid.NewGuid().ToString("N"),sequence,sessionId=Session,target,x,y,action,name,mode,confirm,round,drawing,part,sheetId,targets=targets??Array.Empty<long>(),cosmetics,filter,trade,build,theft},ct);
     private async System.Threading.Tasks.Task<System.Text.Json.JsonElement> Request(string path,object body,System.Threading.CancellationToken ct){
+        try{
         // The credential file is read again on every request, so changes to it apply without
         // reconnecting. Trim removes the trailing newline an editor may add.
         var reference=File.Exists(credential)?(await File.ReadAllTextAsync(credential,ct)).Trim():throw new ObserverException("Falta la cuenta local. Abre desde el lanzador actualizado.");
@@ -238,12 +249,15 @@ public sealed class PlayerConnection : System.IDisposable {
         if(response.StatusCode==System.Net.HttpStatusCode.Unauthorized) throw new ObserverException("Cuenta no reconocida por este servidor");
         if(response.StatusCode==System.Net.HttpStatusCode.NotFound) throw new ObserverException("Este servidor aún no tiene habilitada la entrada de jugadores");
         if(!response.IsSuccessStatusCode) throw new ObserverException("La cuenta no pudo confirmar la solicitud. Actualizando estado…");
+        string Header(string name)=>response.Headers.TryGetValues(name,out var values)?string.Join(",",values):"";
+        Browsing=Header("X-Zenvorix-Browsing");DebateStartLockChecked=Header("X-Zenvorix-Debate-Start-Lock")=="checked";ReleaseIntegrityOk=Header("X-Zenvorix-Release-Integrity")=="ok";
         using var stream=await response.Content.ReadAsStreamAsync(ct);using var memory=new System.IO.MemoryStream();var buffer=new byte[16384];int count;
         // The limit is checked before each write, so memory never holds more than 16 MiB. Exactly
         // 16 MiB is still accepted.
         while((count=await stream.ReadAsync(buffer,ct))>0){if(memory.Length+count>16*1024*1024)throw new ObserverException("Respuesta de cuenta demasiado grande");memory.Write(buffer,0,count);}
         // Clone detaches the root from the document, which is disposed when the method returns.
-        using var document=System.Text.Json.JsonDocument.Parse(memory.ToArray());return document.RootElement.Clone();
+        using var document=System.Text.Json.JsonDocument.Parse(memory.ToArray());State="ok";return document.RootElement.Clone();
+        }catch(Exception error){State="failed";Error=error.Message;throw;}
     }
     public void Dispose()=>http.Dispose();
 }

@@ -150,22 +150,90 @@ public partial class Spectator : Node2D
 			["debateStartLocked"] = playerConnection?.DebateStartLockChecked == true,
 			["world"] = verifiedWorld,
 			["character"] = character,
-			["locale"] = Text("scene_text"),
+			["locale"] = LocalizeUi("scene_text"),
 			["firstMinute"] = firstMinute,
 			["finalMinute"] = finalMinute,
 			["firstSnapshots"] = firstSnapshots,
 			["finalSnapshots"] = Snapshots,
 			["capturedPeople"] = capturedPeople,
-			["filePeople"] = Frame?.People.Length ?? 0,
+			["filePeople"] = Frame?.People.Count ?? 0,
 			["filePlayerName"] = PlayerName(),
 			["filePlayerDescription"] = PlayerDescription(),
 			["fileIdentityLine"] = IdentityLine(),
-			["fileSheetLevels"] = SheetLevelsView(),
+			["fileSheetLevels"] = CombatSheets(),
 			["checks"] = checks,
-			["tableCapture"] = (Screen.Size.X > Screen.Size.Y ? Environment.GetEnvironmentVariable("ZENVORIX_STARTUP_TABLE_CAPTURE") : "") ?? "",
+			["tableCapture"] = (Screen.Size.X > Screen.Size.Y ? System.Environment.GetEnvironmentVariable("ZENVORIX_STARTUP_TABLE_CAPTURE") : "") ?? "",
 			["releaseIntegrityOk"] = playerConnection?.ReleaseIntegrityOk == true,
 			["error"] = error ?? ""
 		};
+		void Require(bool ok, string name)
+		{
+			var closure = new db { checks = checks };
+			ob(ok, name, ref closure);
+		}
+		System.Threading.Tasks.Task Until(Func<bool> condition, string label) => new Tester { checks = checks, context = this }.receive(condition, label);
+	}
+
+	/// <summary>
+	/// Spectator mode with a player account. The report page ({title, stateText}) is checked against
+	/// the detail view, then overwritten with the result. The detail closes (Enter) and the character
+	/// enters (J, a click on the first row), since a selection only acts in play; with
+	/// --verify-journeys it then inscribes the glyph, so SubmitGlyph writes ui-strokes.json beside it.
+	/// </summary>
+	private async void StartPlayerVerification()
+	{
+		var report = Arg("--verify-player-report=");
+		var checks = new List<string>();
+		string error = null;
+		try
+		{
+			await WaitFor(oi, "cuenta_recibida_por_http");
+			await VerifyChoiceClarity(checks, report);
+			if (!checks[^1].EndsWith("=ok", StringComparison.Ordinal)) throw new InvalidDataException(checks[^1]);
+			await PressKey(Key.Enter);
+			await PressKey(Key.J);
+			await Click(ChoiceRows.Position + new Vector2(10, 15));
+			await WaitFor(ol, "personaje_en_juego");
+			VerifySelectionAtCommit((ok, name) => Require(ok, name, checks));
+			if (OS.GetCmdlineUserArgs().Contains("--verify-journeys"))
+				await new Session { Glyphs = this, folder = Path.GetDirectoryName(Path.GetFullPath(report)), seen = "viaje" }.Run("dibujar");
+		}
+		catch (Exception ex)
+		{
+			error = ex.ToString();
+			GD.PrintErr(error);
+		}
+		pd(report, new { status = error == null ? "PASS" : "FAIL", checks, error });
+		GetTree().Quit(error == null ? 0 : 1);
+	}
+
+	/// <summary>
+	/// Player only. Once the account is in, runs each line of the shared command file (see
+	/// Session.Run) and writes session-client.json beside it.
+	/// </summary>
+	private async void StartSessionVerification()
+	{
+		var input = Path.GetFullPath(Arg("--verify-session="));
+		var session = new Session { Glyphs = this, folder = Path.GetDirectoryName(input) };
+		var checks = new List<string>();
+		string error = null;
+		try
+		{
+			await WaitFor(() => HasAccount && playerPending == null, "cuenta_recibida_por_http");
+			foreach (var command in (await SessionCommandFile.ReadAsync(input)).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+			{
+				session.seen = checks.Count.ToString();
+				await session.Run(command);
+				checks.Add(command);
+			}
+		}
+		catch (Exception ex)
+		{
+			error = ex.ToString();
+			GD.PrintErr(error);
+		}
+		pd(Path.Combine(session.folder, "session-client.json"), new { status = error == null ? "PASS" : "FAIL", checks, error });
+		GetTree().Quit(error == null ? 0 : 1);
 	}
 	private int AimedTargetLimit()
 	{
@@ -209,7 +277,7 @@ public partial class Spectator : Node2D
 		"rendirse" => "Rendirse",
 		"forzar_atacar" => "Forzar ataque",
 		"forzar_retirar" => "Forzar retirada",
-		_ => char.ToUpperInvariant(action[0]) + action[1..],
+		_ => char.ToUpperInvariant(action[action.IndexOf(':') + 1]) + action[(action.IndexOf(':') + 2)..],
 	};
 
 	private void SelectCombatAction(string action)
@@ -480,6 +548,12 @@ public partial class Spectator : Node2D
 		var suffix = FitText(" · " + LifeLabel(self) + " · " + Word("condition"), 500, nameSize);
 		return FitText(self.Name, width - TextWidth(suffix, nameSize), nameSize) + suffix;
 	}
+
+	// The own character as the player HUD finds it, or else the followed person.
+	private string IdentityLine() => PlayerIdentityLine(ownFrame?.People.FirstOrDefault(og) ?? SelectedPerson());
+	private string PlayerName() => (ownFrame?.People.FirstOrDefault(og) ?? SelectedPerson())?.Name;
+	private string PlayerDescription() => (ownFrame?.People.FirstOrDefault(og) ?? SelectedPerson()) is { } self ? LifeLabel(self) : null;
+	private Rect2 Screen => GetViewportRect();
 
 	private void VerifyTextLayout(Action<bool, string> check)
 	{

@@ -65,6 +65,22 @@ public partial class Spectator : Node2D
         return ImageTexture.CreateFromImage(image);
     }
 
+    /// <summary>
+    /// A 128-pixel pool of lamp light drawn in place of the shade: its rim is exactly the flat
+    /// NightInk shade of DrawLanternShade at this darkness, so no seam shows, and toward the
+    /// centre it turns into a warm gold glow of the given alpha.
+    /// </summary>
+    static Texture2D PaintLamplight(float darkness, float glow)
+    {
+        using var image = Image.CreateEmpty(128, 128, false, Image.Format.Rgba8);
+        for (var y = 0; y < 128; y++) for (var x = 0; x < 128; x++)
+        {
+            var light = 1 - Math.Min(1, new Vector2(x - 63.5f, y - 63.5f).Length() / 64);
+            image.SetPixel(x, y, new Color(NightInk, darkness).Lerp(new Color(Gold, glow), light * light));
+        }
+        return ImageTexture.CreateFromImage(image);
+    }
+
     static bool HasValdeluzPath(int x, int y) =>
         (y == 0 && x is >= -4 and <= 4) || (y == -2 && x is >= -4 and <= 2) ||
         (y == -3 && (x == -4 || x == -1 || x == 2)) || (x == 0 && (y == -1 || y == 2)) ||
@@ -143,6 +159,20 @@ public partial class Spectator : Node2D
         Sprite(texture, foot, texture.GetSize(), null);
     }
 
+    /// <summary>
+    /// Shades the scene at dawn, dusk and night. With both lamps, the scene is split halfway
+    /// between them (the crossing lamp is always the eastern one) so each half cuts out its own
+    /// light.
+    /// </summary>
+    void DrawOutdoorDarkness(float darkness, Vector2? lamp, Vector2? crossingLamp)
+    {
+        if (darkness <= 0) return;
+        if (lamp is not { } west || crossingLamp is not { } east) { DrawLanternShade(darkness, SceneArea, lamp ?? crossingLamp); return; }
+        var split = Math.Clamp((ToScreen(west).X + ToScreen(east).X) / 2, SceneArea.Position.X, SceneArea.End.X);
+        DrawLanternShade(darkness, new Rect2(SceneArea.Position.X, SceneArea.Position.Y, split - SceneArea.Position.X, SceneArea.Size.Y), west);
+        DrawLanternShade(darkness, new Rect2(split, SceneArea.Position.Y, SceneArea.End.X - split, SceneArea.Size.Y), east);
+    }
+
     void DrawLanternShade(float darkness, Rect2 area, Vector2? lamp)
     {
         if (!area.HasArea()) return;
@@ -219,11 +249,11 @@ public partial class Spectator : Node2D
             var source = walkingArtwork[page];
             using var original = source.Texture.GetImage(); original.Convert(Image.Format.Rgba8);
             var bytes = original.GetData(); var width = original.GetWidth(); var height = original.GetHeight();
-            using var reference = AppearanceTexture(source.Texture, race, null, source.Key).GetImage(); reference.Convert(Image.Format.Rgba8);
+            using var reference = AppearanceTexture(source.Texture, race, null, source.PaletteKey).GetImage(); reference.Convert(Image.Format.Rgba8);
             var original_alpha = reference.GetData();
-            using var dressed = AppearanceTexture(source.Texture, race, control, source.Key).GetImage(); dressed.Convert(Image.Format.Rgba8);
+            using var dressed = AppearanceTexture(source.Texture, race, control, source.PaletteKey).GetImage(); dressed.Convert(Image.Format.Rgba8);
             var changed = dressed.GetData();
-            check(Math.Abs(source.Draw.X / source.Draw.Y - (float)width / height) < .0001f, $"caminata_sin_deformar_{page}");
+            check(Math.Abs(source.Size.X / source.Size.Y - (float)width / height) < .0001f, $"caminata_sin_deformar_{page}");
             // Alpha must be pure 0 or 255 with at least one opaque pixel, so an empty page fails.
             check(original_alpha.Where((_, i) => i % 4 == 3).All(v => v == 0 || v == 255) &&
                 original_alpha.Where((_, i) => i % 4 == 3).Any(v => v == 255), $"alfa_limpio_caminata_{page}");
@@ -235,7 +265,7 @@ public partial class Spectator : Node2D
                 var index = (y * width + x) * 4;
                 if (original_alpha[index + 3] == 0) continue;
                 var different = original_alpha[index] != changed[index] || original_alpha[index + 1] != changed[index + 1] || original_alpha[index + 2] != changed[index + 2];
-                if (CharacterPalette.Iris(race, x, y, width, height, bytes[index], bytes[index + 1], bytes[index + 2], source.Key)) { if (different) ++iris_changed; continue; }
+                if (CharacterPalette.Iris(race, x, y, width, height, bytes[index], bytes[index + 1], bytes[index + 2], source.PaletteKey)) { if (different) ++iris_changed; continue; }
                 // Dark pixels (every channel under 70) that are not iris count as outline ink and
                 // must stay unchanged after repainting.
                 if (Math.Max(bytes[index], Math.Max(bytes[index + 1], bytes[index + 2])) >= 70) continue;
@@ -258,7 +288,7 @@ public partial class Spectator : Node2D
                 check(original_alpha[index + 3] > 0 && changed[index] > changed[index + 1] && changed[index + 1] > changed[index + 2] && (original_alpha[index] != changed[index] || original_alpha[index + 1] != changed[index + 1] || original_alpha[index + 2] != changed[index + 2]), $"brazos_y_pies_heredan_piel_caminata_{page}_{x}_{y}");
             }
             var rest = ageArtwork[$"{stage}:{race}"];
-            using var restImage = AppearanceTexture(rest.Texture, race, null, rest.Key).GetImage(); restImage.Convert(Image.Format.Rgba8);
+            using var restImage = AppearanceTexture(rest.Texture, race, null, rest.PaletteKey).GetImage(); restImage.Convert(Image.Format.Rgba8);
             float BodyHeight(Image image, Vector2 size)
             {
                 var alpha = image.GetData(); int top = image.GetHeight(), bottom = 0;
@@ -269,7 +299,7 @@ public partial class Spectator : Node2D
             var adjustment = stage == "infancia" ? .7f : 1f;
             // Child height differences are weighted by .7 to match the child draw scale before the
             // 3-unit tolerance is applied.
-            check(Math.Abs(BodyHeight(reference, source.Draw) - BodyHeight(restImage, rest.Draw)) * adjustment <= 3, $"altura_coherente_entre_reposo_y_caminata_{page}");
+            check(Math.Abs(BodyHeight(reference, source.Size) - BodyHeight(restImage, rest.Size)) * adjustment <= 3, $"altura_coherente_entre_reposo_y_caminata_{page}");
         }
         // The page lock applies only to a moving inhabitant of a known visible
         // adult or elder. Rest, absence and unknown live pose keep the body
@@ -284,9 +314,9 @@ public partial class Spectator : Node2D
         {
             connected = true; receivedAt = Time.GetTicksMsec() / 1000.0; visibleMovingUntil[id] = receivedAt + 60;
             var person = new Inhabitant { Id = id, Alive = true, Present = true, Race = "humano", ApparentStage = "adulto", Visual = new() { Pose = "standing" } };
-            check(PersonArtwork(person).Key.StartsWith("pose_walk_", StringComparison.Ordinal), "cuerpo_camina_solo_con_desplazamiento_observado");
+            check(PersonArtwork(person).PaletteKey.StartsWith("pose_walk_", StringComparison.Ordinal), "cuerpo_camina_solo_con_desplazamiento_observado");
             visibleMovingUntil.Remove(id);
-            check(PersonArtwork(person).Key == "adulto_v2", "al_detenerse_recupera_el_cuerpo_en_reposo");
+            check(PersonArtwork(person).PaletteKey == "adulto_v2", "al_detenerse_recupera_el_cuerpo_en_reposo");
             visibleMovingUntil[id] = receivedAt + 60;
             foreach (var rest in new[] { "sleeping", "sitting", "kneeling", "hidden" })
             { person.Visual.Pose = rest; check(VisibleWalkFrame(person) == -1, $"postura_estacionaria_no_camina_{rest}"); }
@@ -317,9 +347,9 @@ public partial class Spectator : Node2D
             var x = 12 + (i % 3) * 210; var y = 40 + (i / 3) * 153; var race = races[i];
             var source = walkingArtwork[$"{stage}:walk_{frame}:{race}"]; var vitalScale = stage == "infancia" ? .7f : 1f;
             Text(new Vector2(x, y + 12), DisciplineName(race), Paper, 12);
-            var natural = AppearanceTexture(source.Texture, race, null, source.Key);
-            var painted = AppearanceTexture(source.Texture, race, new() { Skin = "c18d6a", HairColour = "57539a", Eyes = "4e9cda", Clothing = "367a92", Dressed = true }, source.Key);
-            var draw = source.Draw * (2 * vitalScale);
+            var natural = AppearanceTexture(source.Texture, race, null, source.PaletteKey);
+            var painted = AppearanceTexture(source.Texture, race, new() { Skin = "c18d6a", HairColour = "57539a", Eyes = "4e9cda", Clothing = "367a92", Dressed = true }, source.PaletteKey);
+            var draw = source.Size * (2 * vitalScale);
             DrawTextureRect(natural, new Rect2(new Vector2(x + 53, y + 132) - new Vector2(draw.X / 2, draw.Y), draw), false);
             DrawTextureRect(painted, new Rect2(new Vector2(x + 151, y + 132) - new Vector2(draw.X / 2, draw.Y), draw), false);
         }

@@ -15,7 +15,7 @@ public partial class Spectator : Node2D
     /// </summary>
     private readonly Dictionary<ulong, (int Width, int Height, byte[] Rgba)> appearanceSources = new();
     private readonly Dictionary<string, Texture2D> appearanceSprites = new();
-    private readonly Dictionary<string, (Texture2D Texture, string Label, Vector2 Step)> ageArtwork = new();
+    private readonly Dictionary<string, (Texture2D Texture, string PaletteKey, Vector2 Size)> ageArtwork = new();
     private bool tradeGiving = true;
     private int buildWidth = 4, buildHeight = 4;
     private ClientTradeBundle tradeGive = new(), tradeReceive = new();
@@ -45,7 +45,7 @@ public partial class Spectator : Node2D
     /// <summary>
     /// When the environment variable is unset, the constructor gets null.
     /// </summary>
-    private readonly ClientFrameMeasurements clientMeasurements = new(Environment.GetEnvironmentVariable("ZENVORIX_CLIENT_MEASUREMENTS_FILE"));
+    private readonly ClientFrameMeasurements clientMeasurements = new(System.Environment.GetEnvironmentVariable("ZENVORIX_CLIENT_MEASUREMENTS_FILE"));
     /// <summary>
     /// Four rows of eight textures, which lines up with the four palettes in ExteriorColors.
     /// </summary>
@@ -103,11 +103,11 @@ public partial class Spectator : Node2D
     private readonly Dictionary<long,long> heardSpeechSequence=new();
     private readonly List<ObservedBubble> observedBubbles=new();
     private string playerPendingKind="",playerMessage="Consulta tu cuenta para entrar al mundo.";
-    private readonly Dictionary<string,(Texture2D Texture,string Label,Vector2 Step)> poseArtwork=new();
-    private readonly Dictionary<string, (Texture2D Texture, string Label, Vector2 Step)> walkingArtwork=new();
+    private readonly Dictionary<string,(Texture2D Texture,string PaletteKey,Vector2 Size)> poseArtwork=new();
+    private readonly Dictionary<string, (Texture2D Texture, string PaletteKey, Vector2 Size)> walkingArtwork=new();
     private int glyphCells=1,glyphTargets=1,glyphTicks=1;
     private readonly string[] combatParts=["torso","cabeza","brazo_izq","brazo_der","pierna_izq","pierna_der"];
-    private readonly List<(string Effect,List<Vector2> Points)> glyphStrokes=new();
+    private readonly List<(string kind,List<Vector2> points,int symbol)> glyphStrokes=new();
     private readonly List<long> aimedTargets=new();
     private static readonly Color NightInk=new(.04f,.08f,.18f,1);
     private static readonly Color ValdeluzStone=new("e4d7ba"),ValdeluzTimber=new("e5ebef");
@@ -115,5 +115,35 @@ public partial class Spectator : Node2D
     private static readonly Color[] PathColors={new("8b7350"),new("917855"),new("846c4d"),new("7a6547"),new("a28a63"),new("68583d")};
     private readonly Texture2D[] valdeluzMeadow=new Texture2D[8];
     private readonly Dictionary<(int,int),Texture2D> valdeluzPaths=new();
-    private readonly Dictionary<string, (Texture2D Texture, Vector2 Anchor)> worldProps = new();
+    private readonly Dictionary<string, (Texture2D Texture, Vector2 Size)> worldProps = new();
+    private const int ValdeluzTilePixels = 32;
+    private const double VisibleFrameSeconds = .75;
+    private bool actionsOpen, aimedCombatSpell, buildAiming, choiceChangedRequiresSelection, choiceDetailsOpen, confirmAbandon, confirmDisconnect, connected, dragging,
+        faceGalleryInfants, glyphOpen, journalOpen, naturalVisualReplay, nurseryOverview, playerOnly, playerMessageError, quitAfterPlayer, verificationWorldProps;
+    private LineEdit agencyQuantity, agencyCoins, playerName, search;
+    private string agencyPanel, agencyDetailReturn, aimedCombatMove, faceGalleryOutput, hostileConfirmation, playerGroup, tacticsGroup, verificationWalkingPage, verificationPosePage;
+    private int agencyPage, birthRace, birthRegion, birthHome, birthCare, buildOperation, choiceFocus = -1, choiceDetailPage, chronicleOffset, combatTarget, combatPart,
+        cosmeticHair, cosmeticClothing, glyphPage, glyphSelected, glyphEffect, journalPage, journalTab, playerMovementRequests, residentOffset, tacticsPage;
+    private long agencyTarget, agencyOffer, agencyRevision, aimedSheet, buildHouse, lastSequence;
+    private Vector2I buildAt;
+    private float animation, infantReferenceHeight;
+    private double mobilityNoticeUntil, nextPoll, playerNextPoll, playerQuitDeadline, progressedAt, receivedAt;
+    private ObserverConnection connection;
+    private Texture2D westBank, eastBank, valdeluzLanternLit, valdeluzLantern, valdeluzTwilight, valdeluzNight;
+    private FamilyRow familySelection;
+    private Font font;
+    private ObserverFrame nurseryFrame, ownFrame;
+    private System.Threading.Tasks.Task<ObserverFrame> pending;
+    private JsonElement playerAccount;
+    private PlayerConnection playerConnection;
+    private System.Threading.Tasks.Task<JsonElement> playerPending;
+    private Action queuedPlayerAction;
+    private (string, int, int, int, int, Vector2I?)? submittedLandscape;
+    /// <summary>
+    /// The glyph pointer: it follows the mouse over the glyph panel and is sampled every frame
+    /// while a stroke is open, so a stroke started with Space grows as it moves. painting holds the
+    /// open stroke's points, null when none.
+    /// </summary>
+    private readonly InputEventMouseMotion paint = new();
+    private List<Vector2> painting;
 }

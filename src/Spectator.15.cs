@@ -63,9 +63,9 @@ public partial class Spectator : Node2D
 		// Press and release are each followed by a 0.08 s wait so the press is seen on a frame
 		// before the release.
 		Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
-		await of(0.08);
+		await Sleep(0.08);
 		Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = false });
-		await of(0.08);
+		await Sleep(0.08);
 	}
 
 	private bool og(Inhabitant p) => p.Id == Number("characterId");
@@ -99,7 +99,7 @@ public partial class Spectator : Node2D
 			.Select(e => e.EnumerateArray().Select(n => n.GetInt32()).ToArray())
 			.ToArray();
 
-	private string oy(JsonElement v) =>
+	private string Line(JsonElement v) =>
 		$"{v.GetProperty("item").GetString()}: {MaterialText(v.GetProperty("quantity"))}" +
 		(v.TryGetProperty("quality", out var q) ? " · " + q.GetString() : "");
 
@@ -108,7 +108,7 @@ public partial class Spectator : Node2D
 		v.GetProperty("state").GetString();
 
 	/// <summary>Relieve curvo sobre una poligonal serverside: interpolación, no API de runtime.</summary>
-	internal static IEnumerable<Vector2> pa(params Vector2[] vertices) =>
+	internal static IEnumerable<Vector2> Write(params Vector2[] vertices) =>
 		Enumerable.Take(vertices, vertices.Length - 1).SelectMany(
 			(a, i) => Enumerable.Range(0, 9).Select(j => a.Lerp(vertices[i + 1], j / 8f)));
 
@@ -130,15 +130,15 @@ public partial class Spectator : Node2D
 	/// Takes the first user argument with the prefix and returns the rest; an absent argument gives
 	/// an empty string.
 	/// </summary>
-	internal static string pe(string prefix) =>
+	internal static string Arg(string prefix) =>
 		OS.GetCmdlineUserArgs().FirstOrDefault(a => a.StartsWith(prefix, StringComparison.Ordinal))?.Substring(prefix.Length) ?? "";
 
 	private async Task pg(Key key)
 	{
 		Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
-		await pf(0.08);
+		await Sleep(0.08);
 		Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = false });
-		await pf(0.08);
+		await Sleep(0.08);
 	}
 
 	private void pu(float left, float top, float right, float bottom, ref et a)
@@ -173,4 +173,10 @@ public partial class Spectator : Node2D
 
 	private record FamilyRow(string Kind, long Id, string Label);
 	private sealed record ObservedBubble(long Person, string Text, bool Speech, double Until);
+	private struct ck { public Rect2 rect; public Vector2 size; }
+	private struct cq { public Region region; public int river; public Dictionary<Vector2I, List<(Vector2, Vector2)>> stamps; }
+	private struct db { public List<string> checks; }
+	private struct dc { public List<string> checks; }
+	private struct et { public Color ink; }
+	private struct ex { public List<(bool ok, string name)> measured; }
 }

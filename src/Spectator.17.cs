@@ -13,24 +13,24 @@ public partial class Spectator : Node2D
     {
         await WaitFor(() => playerPending == null, "petición previa pendiente");
         await CloseMenus();
-        await Key(Godot.Key.E);
+        await PressKey(Godot.Key.E);
         string[] groups = RpgGroups();
         // Groups are reached four per page: each R press advances one page and a number key picks
         // the slot, so group 6 takes one R and then NumberedKey(2).
         int group = Array.FindIndex(groups, g => RpgOptions(g).Any(o => o.GetProperty("id").GetString() == id));
         if (group < 0) throw new InvalidDataException("No está disponible: " + id);
-        for (int k = 0; k < group / 4; k++) await Key(Godot.Key.R);
-        await Key(NumberedKey(group % 4));
+        for (int k = 0; k < group / 4; k++) await PressKey(Godot.Key.R);
+        await PressKey(NumberedKey(group % 4));
         // Options are looked up again after the group opens, because the shown menu can differ
         // from the group's list; a missing id here means the menu changed.
         int option = Array.FindIndex(RpgMenuOptions(), o => o.GetProperty("id").GetString() == id);
         if (option < 0) throw new InvalidDataException("Opción cambió: " + id);
-        for (int k = 0; k < option / 4; k++) await Key(Godot.Key.R);
+        for (int k = 0; k < option / 4; k++) await PressKey(Godot.Key.R);
         // Waiting for a drawn frame makes the saved screenshot show the menu after the R presses,
         // before the option is chosen.
         await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
         GetViewport().GetTexture().GetImage().SavePng(Path.Combine(folder, seen + "-menu.png"));
-        await Key(NumberedKey(option % 4));
+        await PressKey(NumberedKey(option % 4));
     }
 
     async Task CloseMenus()
@@ -41,7 +41,7 @@ public partial class Spectator : Node2D
         // At most eight Escape presses, so a menu state that never clears cannot loop forever.
         for (int i = 0; i < 8 && (agencyPanel != null || journalOpen || glyphOpen || actionsOpen
                 || AccountOpen || tacticsGroup != null || aimedSheet > 0); i++)
-            await Key(Godot.Key.Escape);
+            await PressKey(Godot.Key.Escape);
     }
 
     async Task Click(Vector2 at) // GUI event, not a hard-coded effect.
@@ -55,7 +55,7 @@ public partial class Spectator : Node2D
     void Mouse(MouseButton button, bool pressed, Vector2 position) =>
         GetViewport().PushInput(new InputEventMouseButton { ButtonIndex = button, Pressed = pressed, Position = position }, true);
 
-    async Task Key(Key key)
+    async Task PressKey(Key key)
     {
         // Keycode and PhysicalKeycode are both set so handlers reading either one see the key.
         Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
@@ -66,16 +66,15 @@ public partial class Spectator : Node2D
 
     async Task DrawGlyph(int symbol, IEnumerable<Vector2> points)
     {
-        Vector2 start = (from i in Enumerable.Range(0, glyphStrokes.Count)
-            where glyphStrokes[i].Item1 == "drawCharacter" && glyphStrokes[i].Item3 == symbol
-            select GlyphCenter(i)).First();
+        await PressKey(NumberedKey(symbol));
+        Vector2 start = points.First();
         paint.Position = Center(start);
-        await Key(Godot.Key.Space);
+        await PressKey(Godot.Key.Space);
         await Wait(.04);
         foreach (var point in points) { paint.Position = Center(point); await Wait(.02); }
         // Space is pressed again only when drawing has already stopped or the glyph closed;
         // otherwise the game is left to finish the stroke.
-        if (!glyphOpen || !Journey.GetProperty("drawing").GetBoolean()) await Key(Godot.Key.Space);
+        if (!glyphOpen || !Journey.GetProperty("drawing").GetBoolean()) await PressKey(Godot.Key.Space);
         await WaitFor(() => !(glyphOpen && Journey.GetProperty("drawing").GetBoolean()),
             "glyph stayed suspended", 20);
     }
@@ -88,6 +87,12 @@ public partial class Spectator : Node2D
         // The centre is the mean of the sampled points; a "punto" stroke uses a single sample.
         return values.Aggregate(Vector2.Zero, (a, b) => a + b) / values.Count;
     }
+
+    // Glyph space is the unit square over GlyphArea.
+    Vector2 Center(Vector2 point) => GlyphArea.Position + point * GlyphArea.Size;
+
+    // Slots 0 to 3 are the keys 1 to 4.
+    Key NumberedKey(int slot) => Key.Key1 + slot;
 
     async Task WaitFor(Func<bool> condition, string label, double seconds = 45)
     {

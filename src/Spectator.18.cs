@@ -59,6 +59,34 @@ public partial class Spectator : Node2D
             await key(symbolKey(page % 4));
         }
     }
+    /// <summary>
+    /// Drives the client for one command of a shared command sequence; screenshots go to folder,
+    /// named after seen.
+    /// </summary>
+    private sealed partial class Session
+    {
+        public Spectator Glyphs; public string folder, seen;
+        /// <summary>
+        /// "tecla Enter" presses a key, "esperar 1.5" waits, "material madera" picks that trade row,
+        /// "dibujar" inscribes the glyph; any other line is an action id chosen from the menu.
+        /// </summary>
+        public Task Run(string command) => command.Split(' ') switch
+        {
+            ["tecla", var name] => key(Enum.Parse<Key>(name)),
+            ["esperar", var seconds] => wait(double.Parse(seconds, System.Globalization.CultureInfo.InvariantCulture)),
+            ["material", var item] => scroll(item),
+            ["dibujar"] => Draw(),
+            _ => ui(command)
+        };
+        private bool inscriptionOpen() => Glyphs.glyphOpen;
+        private Task ui(string id) => Glyphs.ChooseRpg(folder, seen, id);
+        private Task retry(Func<bool> condition, string label, double seconds) => Glyphs.WaitFor(condition, label, seconds);
+        private Task path(int symbol, IEnumerable<Vector2> points) => Glyphs.DrawGlyph(symbol, points);
+        private Task key(Key key) => Glyphs.PressKey(key);
+        private Key symbolKey(int slot) => Glyphs.NumberedKey(slot);
+        /// <summary>The centre of the last stroke drawn with that symbol, in glyph space.</summary>
+        private Vector2 corner(int symbol) => Glyphs.GlyphCenter(Glyphs.glyphStrokes.FindLastIndex(s => s.symbol == symbol)) / GlyphArea.Size;
+    }
     private sealed class Tester
     {
         public List<string> checks; public bool reload; public string error; public string verifiedWorld; public long? character; public long firstMinute, finalMinute; public int capturedPeople; public string capture; public int firstSnapshots; public string release; public Spectator context;
@@ -67,7 +95,7 @@ public partial class Spectator : Node2D
         /// Polls up to 400 times at 0.1 s, about 40 seconds, then checks once more so a failure
         /// throws with the label.
         /// </summary>
-        public async Task receive(Func<bool> condition, string label) { for (int i = 0; i < 400 && !condition(); i++) await context.pf(0.1); verify(condition(), label); }
+        public async Task receive(Func<bool> condition, string label) { for (int i = 0; i < 400 && !condition(); i++) await context.Sleep(0.1); verify(condition(), label); }
         public object result(string status) => new { status, mode = context.playerOnly ? "player" : "observer", reload, checks, error, verifiedWorld, character, firstMinute, finalMinute, snapshots = context.Snapshots, drawnFrames = context.DrawnFrames, capturedPeople, display = DisplayServer.GetName(), godot = OS.GetExecutablePath(), library = typeof(Spectator).Assembly.Location, directory = Directory.GetCurrentDirectory(), capture };
         /// <summary>
         /// Movement needs at least three more snapshots and a later minute than at the start.

@@ -46,6 +46,19 @@ public partial class Spectator : Node2D
         if (agencyPanel == "trueque") return agencyQuantity.GetGlobalRect().HasPoint(at) || agencyCoins.GetGlobalRect().HasPoint(at);
         return false;
     }
+    /// <summary>
+    /// The plan seen from above, one square per cell, scaled so the longer side fills BlueprintArea:
+    /// wall tops round the edge, floor inside, the marked cell in gold. A click picks the cell.
+    /// </summary>
+    private void DrawBlueprint()
+    {
+        float cell = BlueprintArea.Size.X / Math.Max(buildWidth, buildHeight);
+        DrawRect(BlueprintArea, StoneDark);
+        for (int y = 0; y < buildHeight; y++)
+            for (int x = 0; x < buildWidth; x++)
+                DrawRect(new Rect2(BlueprintArea.Position + new Vector2(x, y) * cell + Vector2.One, Vector2.One * (cell - 2)),
+                    new Vector2I(x, y) == buildAt ? Gold : x == 0 || y == 0 || x == buildWidth - 1 || y == buildHeight - 1 ? StoneTop : StoneFace);
+    }
     private void DrawAgencyPanels()
     {
         bool trade = agencyPanel == "trueque";

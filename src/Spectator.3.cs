@@ -168,6 +168,12 @@ public partial class Spectator : Node2D
     }
 
     /// <summary>
+    /// Reads a JSON report that another process may still hold open, retrying like the command file.
+    /// </summary>
+    private static async Task<T> LoadReport<T>(string path, int attempts = 40) =>
+        JsonSerializer.Deserialize<T>(await SessionCommandFile.ReadAsync(path, attempts));
+
+    /// <summary>
     /// Loads a report page, then checks both detail variants. Each must contain the report title,
     /// the server-reply heading and the state text, and every wrapped line must fit the 466-pixel
     /// width that ChoiceDetailLines uses.
@@ -348,6 +354,36 @@ public partial class Spectator : Node2D
             };
     }
 
+    /// <summary>
+    /// Clears each 4-connected patch of visible pixels that touches the cell border and has fewer
+    /// than 16 pixels, such as a sliver of a neighbouring atlas cell. Larger patches and all other
+    /// pixels come back byte for byte.
+    /// </summary>
+    private static Texture2D CleanCharacterCell(Texture2D cell)
+    {
+        using var image = cell.GetImage();
+        image.Convert(Image.Format.Rgba8);
+        int width = image.GetWidth(), height = image.GetHeight();
+        var rgba = image.GetData();
+        var seen = new bool[width * height];
+        for (var start = 0; start < seen.Length; start++)
+        {
+            int x = start % width, y = start / width;
+            if (seen[start] || rgba[start * 4 + 3] == 0 || x > 0 && y > 0 && x < width - 1 && y < height - 1) continue;
+            var patch = new List<int> { start };
+            seen[start] = true;
+            for (var i = 0; i < patch.Count; i++)
+            {
+                x = patch[i] % width; y = patch[i] / width;
+                foreach (var next in new[] { x > 0 ? patch[i] - 1 : -1, x + 1 < width ? patch[i] + 1 : -1, y > 0 ? patch[i] - width : -1, y + 1 < height ? patch[i] + width : -1 })
+                    if (next >= 0 && !seen[next] && rgba[next * 4 + 3] > 0) { seen[next] = true; patch.Add(next); }
+            }
+            if (patch.Count < 16) foreach (var index in patch) System.Array.Clear(rgba, index * 4, 4);
+        }
+        using var cleaned = Image.CreateFromData(width, height, false, Image.Format.Rgba8, rgba);
+        return ImageTexture.CreateFromImage(cleaned);
+    }
+
     public override void _Process(double delta)
     {
         if (faceGalleryOutput != null)
@@ -444,8 +480,10 @@ public partial class Spectator : Node2D
         ObserveVisibleLife(incoming, now);
         var sameWorld = Frame?.Summary.WorldId == incoming.Summary.WorldId;
         var sameRegion = Frame?.Region.Id == incoming.Region.Id;
+        // A new region opens on the chosen person, as on leaving a house, or else at its centre.
         if (!sameRegion)
-            Camera = new Vector2(incoming.Region.Width / 2f, incoming.Region.Height / 2f);
+            Camera = incoming.People.Find(person => person.Id == Selected)?.Position
+                ?? new Vector2(incoming.Region.Width / 2f, incoming.Region.Height / 2f);
         previous.Clear();
         // Positions to blend from are kept only when both world and region are unchanged;
         // otherwise people appear at their new place with no glide.
@@ -498,6 +536,44 @@ public partial class Spectator : Node2D
         ClampCamera();
     }
 
+    /// <summary>
+    /// While the followed person is inside a house that the frame describes, the exterior frame is
+    /// presented as that house's interior: the room spans its walls, and only the people in the
+    /// house remain, at their room coordinates. A frame that is already an interior passes as is.
+    /// </summary>
+    private ObserverFrame PresentInterior(ObserverFrame incoming)
+    {
+        var house = Following
+            ? incoming.People.Find(person => person.Id == Selected)?.Systems.InsideHouseId
+            : null;
+        var interior = incoming.Interior == null
+            ? incoming.Interiors.Find(room => room.Id == house)
+            : null;
+        if (interior == null)
+            return incoming;
+        var people = incoming.People.FindAll(person => person.Systems.InsideHouseId == house);
+        foreach (var person in people)
+        {
+            person.X = person.Systems.RoomX;
+            person.Y = person.Systems.RoomY;
+        }
+        return new ObserverFrame
+        {
+            Interior = interior,
+            Protocol = incoming.Protocol,
+            Summary = incoming.Summary,
+            Region = new Region
+            {
+                Id = "interior:" + interior.Id,
+                Width = interior.Walls.Max(wall => wall.X) + 1,
+                Height = interior.Walls.Max(wall => wall.Y) + 1
+            },
+            People = people,
+            Buildings = incoming.Buildings,
+            Events = incoming.Events
+        };
+    }
+
     private static bool WorthShowing(string kind) => kind is
         "nacimiento_npc" or "pareja_formada" or "muerte" or "visita" or "matrimonio"
         or "compromiso_matrimonial" or "tecnologia_descubierta" or "embarazo"
@@ -524,6 +600,26 @@ public partial class Spectator : Node2D
         if (Frame != null)
             Camera = Camera.Clamp(Vector2.Zero,
                 new Vector2(Frame.Region.Width - 1, Frame.Region.Height - 1));
+    }
+
+    // A tile is 32 pixels times Zoom, and the camera's world point sits at the centre of
+    // SceneArea, (320, 157).
+    private Vector2 ToScreen(Vector2 world) =>
+        SceneArea.GetCenter() + (world - Camera) * 32f * Zoom;
+
+    private Vector2 ToWorld(Vector2 screen) =>
+        Camera + (screen - SceneArea.GetCenter()) / (32f * Zoom);
+
+    /// <summary>
+    /// Outdoors the camera goes to the followed position. Inside, each axis of a room that fits
+    /// the scene is held at the room's centre, so the room does not slide while its occupant moves.
+    /// </summary>
+    private Vector2 FollowCameraTarget(Vector2 position)
+    {
+        if (Frame?.Interior == null)
+            return position;
+        Vector2 room = new(Frame.Region.Width - 1, Frame.Region.Height - 1), view = SceneArea.Size / (32f * Zoom);
+        return new Vector2(room.X < view.X ? room.X / 2 : position.X, room.Y < view.Y ? room.Y / 2 : position.Y);
     }
 
     private List<Inhabitant> Residents() =>
@@ -557,7 +653,10 @@ public partial class Spectator : Node2D
     {
         var open = !ResidentsOpen;
         ClosePanels();
-        ResidentsOpen = open;
+        // The search field takes the typing as the list opens, so names never reach the panel keys.
+        ResidentsOpen = search.Visible = open;
+        if (open)
+            search.GrabFocus();
         residentOffset = 0;
     }
 
@@ -587,6 +686,141 @@ public partial class Spectator : Node2D
                 ClosePanels();
                 GetViewport().SetInputAsHandled();
             }
+        }
+    }
+
+    /// <summary>
+    /// What the focused text fields and _Input leave. A key goes first through the player chain
+    /// (PlayerKey); while playing or with the account open it never reaches the spectator. A click on
+    /// a button or row becomes the key it stands for, so each control keeps one path. Right-drag and
+    /// the wheel move the free camera: the spectator's with no panel open, or the nursery overview.
+    /// </summary>
+    public override void _UnhandledInput(InputEvent input)
+    {
+        if (faceGalleryOutput != null)
+            return;
+        var free = Playing ? nurseryOverview && CameraInputAvailable
+            : !AccountOpen && !ResidentsOpen && !MapOpen && !ChronicleOpen && !HelpOpen && !LifeOpen;
+        bool Toggle(bool open)
+        {
+            ClosePanels();
+            return !open;
+        }
+        void Press(Key key)
+        {
+            if (PlayerKey(new InputEventKey { Keycode = key, Pressed = true }) || Playing || AccountOpen)
+                return;
+            switch (key)
+            {
+                case Key.Tab: ToggleResidents(); break;
+                case Key.M: MapOpen = Toggle(MapOpen); break;
+                case Key.C: ChronicleOpen = Toggle(ChronicleOpen); break;
+                case Key.H: HelpOpen = Toggle(HelpOpen); break;
+                case Key.I: LifeOpen = Toggle(LifeOpen) && SelectedPerson() != null; break;
+                case Key.F: Following = !Following && SelectedPerson() != null; break;
+                case Key.N:
+                    // The next resident in list order, wrapping; with nobody selected, the first.
+                    var residents = Residents();
+                    if (residents.Count > 0)
+                        Select(residents[(residents.FindIndex(person => person.Id == Selected) + 1) % residents.Count].Id);
+                    break;
+                case Key.Key1 or Key.Key2 or Key.Key3: CenterTown((int)(key - Key.Key1)); break;
+                case Key.Plus or Key.Equal or Key.KpAdd or Key.Minus or Key.KpSubtract when free:
+                    ChangeZoom(key is Key.Minus or Key.KpSubtract ? .8f : 1.25f, GetViewport().GetMousePosition());
+                    break;
+            }
+        }
+        if (input is InputEventKey { Pressed: true, Echo: false } pressed)
+        {
+            // Space opens and closes a glyph stroke at the pointer, as the button would.
+            if (pressed.Keycode == Key.Space && Playing && glyphOpen)
+                RpgPointer(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = painting == null, Position = paint.Position });
+            else
+                Press(pressed.Keycode);
+        }
+        else if (input is InputEventMouseMotion motion && dragging)
+        {
+            Camera -= motion.Relative / (32f * Zoom);
+            Following = false;
+            ClampCamera();
+        }
+        else if (input is InputEventMouseButton { ButtonIndex: MouseButton.Right } right)
+            dragging = right.Pressed && free;
+        else if (input is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.WheelUp or MouseButton.WheelDown } wheel)
+        {
+            var down = wheel.ButtonIndex == MouseButton.WheelDown;
+            if (ChronicleOpen)
+                chronicleOffset = System.Math.Clamp(chronicleOffset + (down ? 1 : -1), 0, System.Math.Max(0, history.Count - 9));
+            else if (free)
+                ChangeZoom(down ? .8f : 1.25f, wheel.Position);
+        }
+        else if (input is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left } click)
+        {
+            var at = click.Position;
+            var world = ToWorld(at);
+            var button = (int)((at.X - 6) / 158);
+            var onButton = button < 4 && new Rect2(6 + button * 158, 333, 154, 22).HasPoint(at);
+            // People stand on their position, so the click is measured half a tile lower.
+            float Reach(Inhabitant person) => VisualPosition(person).DistanceTo(world + new Vector2(0, .5f));
+            var person = Frame?.People.Where(p => p.Alive && p.Present && Reach(p) < 1).MinBy(Reach)?.Id ?? 0;
+            if (Playing || AccountOpen)
+            {
+                // A click on a trade field is the field's; any other click takes the focus off the
+                // text fields, so the panel keys work again.
+                if (choiceDetailsOpen || AgencyTextAt(at))
+                    return;
+                GetViewport().GuiReleaseFocus();
+                if (agencyPanel == "obra" && BlueprintArea.HasPoint(at))
+                {
+                    var cell = (Vector2I)((at - BlueprintArea.Position) / (BlueprintArea.Size.X / System.Math.Max(buildWidth, buildHeight)));
+                    if (cell.X < buildWidth && cell.Y < buildHeight)
+                        buildAt = cell;
+                }
+                else if ((AccountOpen || actionsOpen || agencyPanel != null || tacticsGroup != null) && ChoiceRows.HasPoint(at))
+                    Press(NumberedKey((int)((at.Y - ChoiceRows.Position.Y) / 30)));
+                else if (ActionPageCount > 1 && (ActionPreviousPage.HasPoint(at) || ActionNextPage.HasPoint(at)))
+                    ChangeActionPage(ActionPreviousPage.HasPoint(at) ? -1 : 1);
+                else if (onButton && CameraInputAvailable && tacticsGroup == null)
+                    PlayerSelect(button);
+                else if (!SceneArea.HasPoint(at))
+                    return;
+                else if (aimedSheet > 0)
+                    PickAimedSpell(person, (int)world.X, (int)world.Y);
+                else if (aimedCombatMove != null)
+                    CombatOrder(aimedCombatMove, 0, 0, (int)world.X, (int)world.Y);
+                else if (buildAiming)
+                {
+                    buildAt = new Vector2I((int)world.X, (int)world.Y);
+                    buildAiming = false;
+                    SubmitBuild();
+                }
+            }
+            else if (onButton)
+                Press(new[] { Key.Tab, Key.F, Key.M, Key.C }[button]);
+            else if (new Rect2(612, 4, 20, 20).HasPoint(at))
+                Press(Key.H);
+            else if (MapOpen && Frame != null && MapArea.HasPoint(at))
+            {
+                Camera = (at - MapArea.Position) / MapArea.Size * new Vector2(Frame.Region.Width, Frame.Region.Height);
+                Following = false;
+                ClampCamera();
+            }
+            else if (ResidentsOpen && at.X < 256 && at.Y >= 95)
+            {
+                // Eleven 15-pixel rows from y 95, then the pager: its left half goes back a page.
+                var residents = Residents();
+                var row = residentOffset + (int)((at.Y - 95) / 15);
+                if (at.Y >= 260)
+                    residentOffset = System.Math.Clamp(residentOffset + (at.X < 133 ? -11 : 11), 0, System.Math.Max(0, residents.Count - 1) / 11 * 11);
+                else if (row < residents.Count)
+                    Select(residents[row].Id);
+            }
+            else if (ChronicleOpen && at.Y >= 74
+                && RecentEvents().ElementAtOrDefault((int)((at.Y - 74) / 20))?.Actor is long actor
+                && Frame.People.Any(p => p.Id == actor))
+                Select(actor);
+            else if (free && SceneArea.HasPoint(at) && person != 0)
+                Select(person);
         }
     }
 

@@ -61,7 +61,7 @@ public partial class Spectator : Node2D
 			int index = n.Kind switch { "arbol_maduro" => 0, "ramas_disponibles" => 1, "frutos_maduros" => 3, "agua_accesible_litros" => -1, _ => 2 };
 			if (index < 0) { DrawWaterSource(ToScreen(new Vector2(n.X,n.Y)), n.X == frame.Region.RiverX); continue; }
 			items.Add((n.Y, () => { Vector2 at = new(n.X,n.Y);
-				if (index == 0) { DrawEllipseShadow(ToScreen(at)+new Vector2(5,3)*Zoom,new(42,12)*Zoom); Sprite(props[0],at,new(68,78)); }
+				if (index == 0) { DrawEllipseShadow(ToScreen(at)+new Vector2(5,3)*Zoom,new Vector2(42,12)*Zoom); Sprite(props[0],at,new(68,78)); }
 				else
 				{
 					var material = n.Kind.Contains("hierro") ? "hierro" : n.Kind.Contains("arcilla") ? "arcilla" : n.Kind.Contains("sal") ? "sal" : n.Kind.Contains("arena") ? "arena" : null;
@@ -86,7 +86,7 @@ public partial class Spectator : Node2D
 		{
 			var item = project; items.Add((item.Y,()=>{ Vector2 at = ToScreen(new(item.X,item.Y)); DrawLine(at,at-new Vector2(0,28*Zoom), Paper,2); DrawRect(new Rect2(at-new Vector2(0,28*Zoom),new Vector2(18,9)*Zoom),Gold); if(Zoom>=.7f)Text(at+new Vector2(-28,14),"Campamento",Gold,10);}));
 		}
-		foreach (var animal in frame.Animals) { var a = animal; items.Add((a.Y,()=>DrawNatural("fauna",a.Species,new(a.X,a.Y),a.Alive))); }
+		foreach (var animal in frame.Animals) { var a = animal; items.Add(((float)a.Y,()=>DrawNatural("fauna",a.Species,new((float)a.X,(float)a.Y),a.Alive))); }
 		DrawRegionalContent();
 		foreach (var person in frame.People.Where(p => p.Present || !p.Alive))
 		{
@@ -138,26 +138,26 @@ public partial class Spectator : Node2D
 		if (!new Rect2(-30, 10, 700, 310).HasPoint(screen)) return;
 		DrawnPeople++;
 		var artwork = PersonArtwork(person);
-		var texture = AppearanceTexture(artwork.texture, person.Race, person.Appearance, artwork.state);
+		var texture = AppearanceTexture(artwork.Texture, person.Race, person.Appearance, artwork.PaletteKey);
 		float bodyScale = BodyScale(person);
 		if (!person.Alive)
 		{
 			// The dead are drawn rotated 90° at 70% scale and greyed. The transform is reset right
 			// after so later draws are not rotated.
 			DrawSetTransform(screen, MathF.PI/2, Vector2.One*Zoom*bodyScale*.7f);
-			DrawTextureRect(texture, new Rect2(-artwork.size/2, artwork.size), false, new Color(.65f,.65f,.65f));
+			DrawTextureRect(texture, new Rect2(-artwork.Size/2, artwork.Size), false, new Color(.65f,.65f,.65f));
 			DrawSetTransform(Vector2.Zero);
 			if (Playing) Label(screen + new Vector2(-15, 12), "Restos", Muted);
 			return;
 		}
-		bool interiorGhost = person.Systems.InsideHouseId != null && !Playing;
+		bool interiorGhost = person.Systems.InsideHouseId != null && !Playing && Frame.Interior == null;
 		DrawEllipseShadow(screen, new Vector2(9 * Zoom * bodyScale, 3 * Zoom));
 		if (person.Id == Selected) DrawArc(screen - new Vector2(0, 2 * Zoom), 13 * Zoom, 0, Mathf.Tau, 24, Gold, 1.5f);
 		// Walk poses already carry their motion, so the extra bob is added only to non-walk
 		// states. The offset is converted from pixels to world units.
-		float walk = artwork.state.StartsWith("pose_walk_", StringComparison.Ordinal) ? 0 : VisibleWalkBob(person);
-		Sprite(texture, position+new Vector2(0,walk/(32*Zoom)),artwork.size*bodyScale,interiorGhost ? new Color(1,1,1,.5f) : Colors.White);
-		DrawObservedSigns(person,screen,artwork.size.Y*bodyScale*Zoom);
+		float walk = artwork.PaletteKey.StartsWith("pose_walk_", StringComparison.Ordinal) ? 0 : VisibleWalkBob(person);
+		Sprite(texture, position+new Vector2(0,walk/(32*Zoom)),artwork.Size*bodyScale,interiorGhost ? new Color(1,1,1,.5f) : Colors.White);
+		DrawObservedSigns(person,screen,artwork.Size.Y*bodyScale*Zoom);
 		// Sleep and encounter markers appear only when no Visual override is present.
 		if(person.Visual==null&&person.Action?.Kind=="dormir") Text(screen - new Vector2(3,38*Zoom*bodyScale),"z",Gold,10);
 		else if(person.Visual==null&&person.Systems.EncounterId.HasValue) Text(screen + new Vector2(-3,-41*Zoom),"!",new Color("eb826d"),14);
@@ -172,6 +172,112 @@ public partial class Spectator : Node2D
 			// approximates an ellipse.
 			float width = size.X*(i==1?1:.65f);
 			DrawRect(new Rect2(at-new Vector2(width/2,size.Y/2)+new Vector2(0,i*size.Y/3),new(width,size.Y/3)), new Color(0,0,0,.30f));
+		}
+	}
+
+	void DrawInterior()
+	{
+		var interior = Frame.Interior;
+		// Public buildings have stone paving and walls, homes boards and timber. The floor tone is
+		// fixed per tile, so it does not flicker between redraws.
+		bool stone = PublicBuilding(Frame.Buildings.Find(b => b.HouseId == interior.Id)?.Kind);
+		Rect2 Tile(int x, int y) { var a = ToScreen(new Vector2(x - .5f, y - .5f)).Round(); return new Rect2(a, ToScreen(new Vector2(x + .5f, y + .5f)).Round() - a); }
+		for (int y = 0; y < Frame.Region.Height; y++) for (int x = 0; x < Frame.Region.Width; x++) DrawTextureRect(indoorFloors[stone ? 1 : 0, ArtPattern(x, y) % FloorTones.Length], Tile(x, y), false);
+		foreach (var wall in interior.Walls) { var r = Tile(wall.X, wall.Y); DrawRect(r, stone ? StoneFace : Wood); DrawRect(new Rect2(r.Position, new Vector2(r.Size.X, r.Size.Y / 4)), stone ? StoneTop : WoodLight); }
+		foreach (var door in interior.Doors) DrawTextureRect(worldProps[door.Open ? "puerta_abierta" : "puerta_cerrada"].Texture, Tile(door.X, door.Y), false);
+		foreach (var person in Frame.People.Where(p => p.Present || !p.Alive).OrderBy(p => p.Y)) DrawPerson(person, VisualPosition(person));
+		DrawObservedBubbles();
+	}
+
+	void DrawHouseFacade(HouseView house, BuildingView building, TownView valdeluz)
+	{
+		Vector2 at = new(house.X, house.Y), foot = ToScreen(at);
+		// Valdeluz houses alternate two styles in their timber tint; elsewhere every house uses the
+		// first style as painted.
+		bool local = InValdeluz(valdeluz, house.X, house.Y);
+		DrawEllipseShadow(foot + new Vector2(0, 3) * Zoom, new Vector2(60, 12) * Zoom);
+		Sprite(props[local ? ValdeluzHouseStyle(valdeluz, house.X) : 4], at, new(64, 60), local ? ValdeluzTimber : Colors.White);
+		// Public buildings carry their sign over the door and, near enough, their name.
+		if (building == null || !PublicBuilding(building.Kind)) return;
+		DrawBuildingSign(foot - new Vector2(0, 20 * Zoom), building.Kind, building.Active);
+		if (Zoom >= .7f) Text(foot + new Vector2(-24, 14), BuildingName(building.Kind), Gold, 10);
+	}
+
+	void DrawConstructionSite(ConstructionView site)
+	{
+		// Bare posts and a beam on a footing: nothing of the finished building is shown yet.
+		Vector2 at = ToScreen(new Vector2(site.X, site.Y));
+		DrawFooting(at, 36);
+		foreach (int x in new[] { -15, 12 }) DrawRect(new Rect2(at + new Vector2(x, -30) * Zoom, new Vector2(3, 30) * Zoom), Wood);
+		DrawRect(new Rect2(at + new Vector2(-17, -32) * Zoom, new Vector2(34, 3) * Zoom), WoodLight);
+		if (Zoom >= .7f) Text(at + new Vector2(-28, 14), "Obra · " + Readable(site.Kind), Gold, 10);
+	}
+
+	void DrawWorkshop(WorkshopView station)
+	{
+		Vector2 at = new(station.X, station.Y);
+		// A station shows the world prop its kind names, greyed while out of service; a kind with no
+		// prop gets a plain bench.
+		Color tint = station.Operational ? Colors.White : new Color(.6f, .6f, .6f);
+		if (worldProps.TryGetValue(station.Kind, out var prop)) Sprite(prop.Texture, at, prop.Size, tint);
+		else DrawRect(new Rect2(ToScreen(at) - new Vector2(10, 8) * Zoom, new Vector2(20, 8) * Zoom), station.Operational ? Wood : DeepWood);
+		if (Zoom >= .7f) Text(ToScreen(at) + new Vector2(-20, 14), Readable(station.Kind), Paper, 9);
+	}
+
+	void DrawFooting(Vector2 screen, float width)
+	{
+		// A flat stone slab centred under the foot: lit top, face and a dark lower edge.
+		Vector2 size = new Vector2(width, 8) * Zoom, corner = screen - size / 2;
+		DrawRect(new Rect2(corner, size), StoneFace);
+		DrawRect(new Rect2(corner, new Vector2(size.X, 3 * Zoom)), StoneTop);
+		DrawRect(new Rect2(corner + new Vector2(0, size.Y - Zoom), new Vector2(size.X, Zoom)), StoneDark);
+	}
+
+	void DrawWaterSource(Vector2 screen, bool onRiver)
+	{
+		// On the river the channel already shows the water, so only ripples mark the source;
+		// elsewhere they sit on a small pool in the channel's colour.
+		if (!onRiver) DrawRect(new Rect2(screen - new Vector2(12, 5) * Zoom, new Vector2(24, 10) * Zoom), new Color("315a5b"));
+		for (int i = 0; i < 2; i++) DrawLine(screen + new Vector2(i * 3 - 6, i * 4 - 2) * Zoom, screen + new Vector2(i * 3 + 3, i * 4 - 2) * Zoom, new Color("487676"), 1);
+	}
+
+	void DrawWorldProp(string id, Vector2 world) => Sprite(worldProps[id].Texture, world, worldProps[id].Size);
+
+	void DrawNatural(string kind, string id, Vector2 world, bool alive)
+	{
+		// Only catalogued art is drawn, greyed when dead. Resources and unknown species get a plain
+		// mark, never a stand-in animal.
+		if (naturalArtwork.TryGetValue((kind, id), out var art)) Sprite(art.texture, world, art.anchor, alive ? Colors.White : new Color(.65f, .65f, .65f));
+		else DrawCircle(ToScreen(world) - new Vector2(0, 3 * Zoom), 4 * Zoom, Muted);
+	}
+
+	void DrawRegionalContent()
+	{
+		// Flora comes from the natural catalogue. Dungeon mouths and vessels have no artwork, so
+		// they are plain shapes: a dark opening in stone, and a hull with a mast.
+		foreach (var plant in Frame.Flora) DrawNatural("flora", plant.Species, new(plant.X, plant.Y), true);
+		foreach (var dungeon in Frame.Dungeons) { Vector2 at = ToScreen(new Vector2(dungeon.X, dungeon.Y)); DrawRect(new Rect2(at - new Vector2(10, 14) * Zoom, new Vector2(20, 14) * Zoom), StoneDark); DrawRect(new Rect2(at - new Vector2(5, 10) * Zoom, new Vector2(10, 10) * Zoom), Ink); }
+		foreach (var vessel in Frame.Vessels) { Vector2 at = ToScreen(new Vector2(vessel.X, vessel.Y)); DrawRect(new Rect2(at - new Vector2(12, 5) * Zoom, new Vector2(24, 5) * Zoom), Wood); DrawLine(at - new Vector2(0, 5 * Zoom), at - new Vector2(0, 20 * Zoom), WoodLight, 1); }
+	}
+
+	void DrawObservedBubbles()
+	{
+		double now = Time.GetTicksMsec() / 1000d;
+		var lifted = new Dictionary<long, float>();
+		// The newest bubble sits just above the head and its activity sign, and older ones of the
+		// same person stack above it. Speech is ink on paper, captions gold on the label shade.
+		// Expired bubbles are skipped until the next frame removes them.
+		foreach (var bubble in observedBubbles.AsEnumerable().Reverse())
+		{
+			if (bubble.Until < now || Frame.People.Find(p => p.Id == bubble.Person) is not { } person) continue;
+			Vector2 foot = ToScreen(VisualPosition(person));
+			if (!SceneArea.HasPoint(foot)) continue;
+			var lines = SplitTextToWidth(bubble.Text, 300, 9).ToList();
+			float width = lines.Max(line => TextWidth(line, 9)) + 8, height = lines.Count * 12 + 4, lift = lifted.GetValueOrDefault(person.Id);
+			lifted[person.Id] = lift + height + 2;
+			var box = new Rect2(Math.Clamp(foot.X - width / 2, 2, 638 - width), foot.Y - PersonArtwork(person).Size.Y * BodyScale(person) * Zoom - 22 - lift - height, width, height);
+			DrawRect(box, bubble.Speech ? Paper : new Color(.04f, .05f, .07f, .80f)); DrawRect(box, bubble.Speech ? Ink : Muted, false);
+			for (int i = 0; i < lines.Count; i++) Text(box.Position + new Vector2(4, 11 + i * 12), lines[i], bubble.Speech ? Ink : Gold, 9);
 		}
 	}
 
@@ -209,7 +315,7 @@ public partial class Spectator : Node2D
 		}
 		foreach (var person in Frame.People.Where(p => p.Alive && p.Present))
 		{
-			Vector2 p = At(person.X,person.Y);
+			Vector2 p = At((float)person.X,(float)person.Y);
 			DrawCircle(p,full?2:1,person.Id==Selected?Paper:new Color("83b8ac"));
 		}
 		foreach (var project in Frame.Projects.Where(p => p.EndMinute == null))

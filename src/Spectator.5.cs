@@ -275,6 +275,8 @@ public sealed partial class Spectator
 			var mask = (TerritoryAt(x, y - 1) ? 1 : 0) | (TerritoryAt(x + 1, y) ? 2 : 0) | (TerritoryAt(x, y + 1) ? 4 : 0) | (TerritoryAt(x - 1, y) ? 8 : 0);
 			DrawTextureRect(PathTile(mask, variant), tile, false);
 		}
+		// Territory paths are the Valdeluz street plan, laid out relative to the town centre.
+		bool TerritoryAt(int column, int row) => valdeluz != null && HasValdeluzPath(column - valdeluz.X, row - valdeluz.Y);
 	}
 
 	(Ground Base, Ground Secondary, float Blend) TerrainStyle(ObserverFrame frame, int x, int y)
@@ -332,7 +334,7 @@ public sealed partial class Spectator
 	{
 		if(SelectedPerson() is not {} p) return;
 		Panel(new(14,44,362,225)); Text(new(28,66),p.Name,Gold,16);
-		var town=Frame?.Summary.Settlements.FirstOrDefault(t=>t.Id==p.SettlementId);
+		var town=Frame?.Summary.Settlements.FirstOrDefault(t=>t.Id==p.TownId);
 		// Both home labels read the same field, so a null id shows the fallback text.
 		string[] rows=[p.Race+" · "+(town?.Name??"Sin poblado"),ActivityText(p),"Madre: "+Name(p.MotherId),"Padre: "+Name(p.FatherId),"Pareja: "+Name(p.PartnerId),"Hogar: "+(p.Systems.HomeHouseId is null?"sin vivienda asignada":"vivienda "+p.Systems.HomeHouseId)];
 		for(var i=0;i<rows.Length;i++)Text(new(28,86+i*19),Short(rows[i],48),i<2?Paper:Muted,11);
@@ -342,6 +344,8 @@ public sealed partial class Spectator
 		var children=Frame?.People.Count(c=>c.MotherId==p.Id||c.FatherId==p.Id)??0;
 		Text(new(28,232),$"Hijos registrados: {children}",Muted,11);
 		Text(new(28,255),"I / Esc: volver al mundo",Paper,10);
+		// Relatives outside the frame, or not recorded, get the same plain text.
+		string Name(long? id)=>Frame?.People.FirstOrDefault(q=>q.Id==id)?.Name??"sin registro";
 	}
 
 	void Panel(Rect2 rect)

@@ -22,7 +22,7 @@ public partial class Spectator : Node2D {
         "albanil" => "albañil", _ => id.Replace('_', ' ') };
 
     string MenuStatusText() =>
-        playerPending != null ? "Confirmando con el servidor…" :
+        queuedPlayerAction != null || playerPending != null && playerPendingKind is not ("latido" or "consulta") ? "Confirmando con el servidor…" :
         Playing && (!connected || SnapshotAge > 5) ? "Sin conexión confirmada. Esperando al servidor…" :
         choiceChangedRequiresSelection && actionsOpen ? "Las opciones cambiaron. Elige de nuevo con ↑↓ o 1–4." :
         Playing && playerMessage == "Consulta tu cuenta para entrar al mundo." ? "Elige una opción. F permite consultar su detalle." :
@@ -138,6 +138,44 @@ public partial class Spectator : Node2D {
         // The first failing check throws, so later cases are skipped and the report holds FAIL
         // with that label.
         void C(bool ok, string label) { checks.Add(label + (ok ? ": PASS" : ": FAIL")); if (!ok) throw new InvalidDataException(label); }
+    }
+
+    /// <summary>
+    /// Spectator mode against a live world: the contract checks use the first received frame as the
+    /// example, the asset checks the loaded art. The scene and each art control page are saved as
+    /// PNGs beside the report. A failing contract check ends the run; the art checks are all measured,
+    /// then passes are listed and the failures rejected together, after the pages are saved.
+    /// </summary>
+    async void StartVerification() {
+        string report = Path.GetFullPath(Arg("--verify-report=")), folder = Path.GetDirectoryName(report)!;
+        var tester = new Tester { checks = new(), context = this, capture = Path.ChangeExtension(report, ".png") };
+        var art = new List<(bool ok, string name)>();
+        try {
+            await tester.receive(ov, "mundo_obtenido_desde_servidor_real");
+            tester.verifiedWorld = Frame.Summary.WorldId; tester.firstMinute = Frame.Summary.Minute; tester.firstSnapshots = Snapshots;
+            VerifyVisualContract(tester.verify, Frame); VerifyObservedLife(tester.verify, Frame); VerifyTextLayout(tester.verify);
+            VerifyAgeArtwork(Measure); VerifyPoseArtwork(Measure); VerifyWalkingArtwork(Measure);
+            VerifyNaturalArtwork(Measure); VerifyWorldProps(Measure);
+            await tester.receive(() => tester.moved, "reloj_y_snapshots_avanzan_en_directo");
+            tester.finalMinute = Frame.Summary.Minute;
+            await Capture(tester.capture); tester.capturedPeople = DrawnPeople;
+            verificationWorldProps = true; await Capture(Path.Combine(folder, "objetos.png")); verificationWorldProps = false;
+            foreach (var stage in new[] { "infancia", "adulto", "vejez" }) {
+                foreach (var step in new[] { "0", "1" }) { verificationWalkingPage = stage + ":" + step; await Capture(Path.Combine(folder, $"caminar-{stage}-{step}.png")); }
+                verificationWalkingPage = null;
+                foreach (var pose in new[] { "sitting", "kneeling", "sleeping" }) { verificationPosePage = stage + ":" + pose; await Capture(Path.Combine(folder, $"{pose}-{stage}.png")); }
+                verificationPosePage = null;
+            }
+            foreach (var (ok, name) in art.Where(m => m.ok)) tester.verify(true, name);
+            if (art.Any(m => !m.ok)) tester.verify(false, string.Join("; ", art.Where(m => !m.ok).Select(m => m.name)));
+        } catch (Exception exception) { tester.error = exception.ToString(); GD.PrintErr(tester.error); }
+        pd(report, tester.result(tester.error == null ? "PASS" : "FAIL"));
+        GetTree().Quit(tester.error == null ? 0 : 1);
+        async System.Threading.Tasks.Task Capture(string png) {
+            QueueRedraw(); await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
+            GetViewport().GetTexture().GetImage().SavePng(png);
+        }
+        void Measure(bool ok, string name) { var closure = new ex { measured = art }; pw(ok, name, ref closure); }
     }
 
     /// <summary>
@@ -287,6 +325,26 @@ public partial class Spectator : Node2D {
     /// </summary>
     static int WalkingPhase(double seconds, long person) => (int)(((long)(seconds / VisibleFrameSeconds) + person) % 2);
     float VisibleWalkBob(Inhabitant person) => VisibleWalkFrame(person) == 1 ? -Zoom : 0;
+    /// <summary>
+    /// Chosen from the visible stage, never the private age: infancy wins over the elder flag, as
+    /// in LifeLabel. Babies are always the infant sprite; only a moving adult or elder in a known
+    /// pose walks; a live stationary pose has its own art; the dead and anything else get the rest
+    /// body. Unknown races use the human art.
+    /// </summary>
+    (Texture2D Texture, string PaletteKey, Vector2 Size) PersonArtwork(Inhabitant person) {
+        var race = FaceRaces.Contains(person.Race) ? person.Race : "humano";
+        if (Infant(person)) { var baby = infantSprites[race]; return (baby, "bebe", baby.GetSize() * (48f / infantReferenceHeight)); }
+        var stage = person.ApparentStage == "infancia" ? "infancia" : person.ApparentElder || person.ApparentStage == "vejez" ? "vejez" : "adulto";
+        var frame = stage != "infancia" && person.Visual?.Pose is "standing" or "talking" ? VisibleWalkFrame(person) : -1;
+        if (frame >= 0) return walkingArtwork[$"{stage}:walk_{frame}:{race}"];
+        if (person.Alive && person.Visual?.Pose is "sitting" or "kneeling" or "sleeping")
+            return poseArtwork[(stage == "adulto" ? "" : stage + ":") + person.Visual.Pose + ":" + race];
+        return ageArtwork[$"{stage}:{race}"];
+    }
+    /// <summary>
+    /// Children are drawn at .7, the child draw scale of the walking check; elders keep full size.
+    /// </summary>
+    float BodyScale(Inhabitant person) => person.ApparentStage == "infancia" ? .7f : 1f;
 
     void DrawObservedSigns(Inhabitant person, Vector2 at, float height) {
         // Signs are hidden once the snapshot is over 5 seconds old, matching the disconnected

@@ -332,8 +332,8 @@ public partial class Spectator : Node2D
         if (!connected || SnapshotAge > 5)
             return "Sin conexión confirmada. Esperando al servidor…";
         // Background heartbeat and query commands do not show the "Confirmando…" status; only
-        // player orders do.
-        if (playerPending != null && playerPendingKind is not ("latido" or "consulta"))
+        // player orders do, sent or parked behind a query.
+        if (queuedPlayerAction != null || playerPending != null && playerPendingKind is not ("latido" or "consulta"))
             return "Confirmando…";
         if (playerMessageError) return playerMessage;
         if (Time.GetTicksMsec() / 1000d < mobilityNoticeUntil)
@@ -371,7 +371,7 @@ public partial class Spectator : Node2D
         {
             var rect = new Rect2(6 + index * 158, 333, 154, 22);
             DrawRect(rect, Muted, false);
-            Text(rect.Position + new Vector2(6, 15), FitText(quick[index], 142), Paper, 11);
+            Text(rect.Position + new Vector2(6, 15), FitText(quick[index], 142, 11), Paper, 11);
         }
     }
 
@@ -457,7 +457,7 @@ public partial class Spectator : Node2D
             var rect = new Rect2(78, 98 + i * 30, 482, 26);
             DrawRect(rect, new Color("283c36"));
             if (i == choiceFocus) DrawRect(rect, Paper, false, 2);
-            Text(rect.Position + new Vector2(6, 17), FitText($"{(i == choiceFocus ? ">" : " ")}{i + 1}. {choices[i]}", 470), Paper, 11);
+            Text(rect.Position + new Vector2(6, 17), FitText($"{(i == choiceFocus ? ">" : " ")}{i + 1}. {choices[i]}", 470, 11), Paper, 11);
         }
         var hint = MenuStatusText();
         Text(new Vector2(80, 264), FitText(hint, 480, 10), Gold, 10);
@@ -465,6 +465,20 @@ public partial class Spectator : Node2D
             ? "↑↓ Enter · 1–4 · F: detalle · Q/R: páginas · Esc: categorías"
             : "↑↓ Enter · 1–4 · F: detalle · Q/R: páginas · Esc: volver",
             Muted, 9);
+    }
+
+    /// <summary>
+    /// The page buttons of the action menu, shown only when it has more than one page; a click on
+    /// them turns the page like Q/R.
+    /// </summary>
+    private void DrawActionPaging()
+    {
+        if (ActionPageCount < 2) return;
+        DrawRect(ActionPreviousPage, Muted, false);
+        DrawRect(ActionNextPage, Muted, false);
+        Text(ActionPreviousPage.Position + new Vector2(8, 15), "<", Paper, 12);
+        Text(ActionNextPage.Position + new Vector2(8, 15), ">", Paper, 12);
+        Text(new Vector2(505, 79), $"{playerPage + 1}/{ActionPageCount}", Muted, 10);
     }
 
     public override void _Notification(int what)
@@ -484,6 +498,93 @@ public partial class Spectator : Node2D
         playerQuitDeadline = Time.GetTicksMsec() / 1000d + 3;
         if (playerPending == null)
             SendPlayer("salir");
+    }
+
+    /// <summary>
+    /// The player loop, run every frame. An answered request stores the reply's account; the
+    /// account is playing while it is in session and the reply carries its own frame, which is then
+    /// shown. A parked order goes out after each answer. One second after an answer (two after a
+    /// failure) the account is asked for again, or, while walking, a step is sent in its place.
+    /// Returns true when the player view owns the frame: while playing, and always in player-only
+    /// mode, which has no observer.
+    /// </summary>
+    private bool ProcessPlayer(double delta)
+    {
+        var now = Time.GetTicksMsec() / 1000d;
+        if (playerPending?.IsCompleted ?? false)
+        {
+            // Cleared first, so a reply that cannot be read is not read again on every frame.
+            var task = playerPending;
+            playerPending = null;
+            playerNextPoll = now + 1;
+            try
+            {
+                var reply = task.GetAwaiter().GetResult();
+                var wasPlaying = Playing;
+                // An answer settles a failure or the wait for the first account: the status starts over.
+                if (playerMessageError || !HasAccount) playerMessage = "Consulta tu cuenta para entrar al mundo.";
+                playerAccount = reply.GetProperty("account");
+                reply.TryGetProperty("frame", out var own);
+                Playing = Flag("inSession") && own.ValueKind == JsonValueKind.Object;
+                playerMessageError = false;
+                if (Playing)
+                {
+                    // Entering play closes the account panel, so the keys reach the character.
+                    if (!wasPlaying) AccountOpen = false;
+                    ReceivePlayerViews(ObserverFrame.Parse(own.GetRawText()), reply, now);
+                    connected = true;
+                }
+            }
+            catch (Exception error) when (error is ObserverException or System.Net.Http.HttpRequestException
+                or OperationCanceledException or IOException or UnauthorizedAccessException or InvalidDataException or JsonException)
+            {
+                playerMessage = error is ObserverException ? error.Message : "Sin conexión. Reintentando…";
+                playerMessageError = true;
+                playerNextPoll = now + 2;
+            }
+            var queued = queuedPlayerAction;
+            queuedPlayerAction = null;
+            queued?.Invoke();
+        }
+        // After a close request the client quits once the leave is confirmed, or after three seconds.
+        if (quitAfterPlayer && (!Playing || now >= playerQuitDeadline))
+            GetTree().Quit();
+        int Held(Key a, Key b) => Input.IsPhysicalKeyPressed(a) || Input.IsPhysicalKeyPressed(b) ? 1 : 0;
+        var step = new Vector2I(Held(Key.D, Key.Right) - Held(Key.A, Key.Left), Held(Key.S, Key.Down) - Held(Key.W, Key.Up));
+        var self = ownFrame?.People.FirstOrDefault(p => p.Id == Number("characterId"));
+        if (playerConnection != null && playerPending == null && now >= playerNextPoll)
+        {
+            // A walking step asks for the next tile and its reply also refreshes the account.
+            if (Playing && self != null && step != Vector2I.Zero && CameraInputAvailable && !nurseryOverview
+                && Flag("canWalk") && !Flag("inCombat"))
+                SendPlayer("mover", 0, (int)self.X + step.X, (int)self.Y + step.Y);
+            else
+            {
+                playerPendingKind = "consulta";
+                playerPending = playerConnection.Account(shutdown.Token);
+            }
+        }
+        // The name is asked for while a reserved birth waits; it takes the keys when it appears.
+        var naming = AccountOpen && !Playing && agencyPanel == null
+            && Offers().Any(o => o.GetProperty("reservedByMe").GetBoolean());
+        if (naming && !playerName.Visible)
+        {
+            playerName.Visible = true;
+            playerName.GrabFocus();
+        }
+        playerName.Visible = naming;
+        if (!Playing)
+            return playerOnly;
+        ObserveUnavailableMovement(now);
+        ProcessNurseryCamera(delta);
+        if (glyphOpen && painting != null)
+            RpgPointer(paint);
+        if (Following && SelectedPerson() is { } followed)
+        {
+            Camera = FollowCameraTarget(VisualPosition(followed));
+            ClampCamera();
+        }
+        return true;
     }
 
     private void LoadPoseArtwork()

@@ -256,6 +256,8 @@ public partial class Spectator : Node2D
     private JsonElement[] RpgMenuOptions() => playerAccount.GetProperty("options").EnumerateArray()
         .Where(o => playerGroup is null || (o.TryGetProperty("group", out var group) ? group.GetString()! : "Vida cotidiana") == playerGroup)
         .ToArray();
+    private IEnumerable<JsonElement> RpgOptions(string group) => playerAccount.GetProperty("options").EnumerateArray()
+        .Where(o => (o.TryGetProperty("group", out var found) ? found.GetString()! : "Vida cotidiana") == group);
     private string RpgOptionLabel(JsonElement option)
     {
         var label = option.GetProperty("label").GetString()!;

@@ -26,11 +26,11 @@ public partial class Spectator
 			// Baby cells are drawn through PersonArtwork by race instead of the catalog, so the
 			// part after the colon is the race here and the stage for other cells.
 			var artwork=id.StartsWith("bebe:",StringComparison.Ordinal)?PersonArtwork(new Inhabitant{Race=stage,ApparentStage="bebe"}):ageArtwork[id];
-			using var source8=artwork.Artwork.GetImage();source8.Convert(Image.Format.Rgba8);var before=source8.GetData();
+			using var source8=artwork.Texture.GetImage();source8.Convert(Image.Format.Rgba8);var before=source8.GetData();
 			// The region's aspect ratio must match the source image, so drawing cannot stretch the
 			// body.
-			check(Math.Abs(artwork.Region.X/artwork.Region.Y-(float)source8.GetWidth()/source8.GetHeight())<0.0001f,"proporcion_del_dibujo_conservada_"+id);
-			using var image=AppearanceTexture(artwork.Artwork,stage,null,artwork.Profile).GetImage();
+			check(Math.Abs(artwork.Size.X/artwork.Size.Y-(float)source8.GetWidth()/source8.GetHeight())<0.0001f,"proporcion_del_dibujo_conservada_"+id);
+			using var image=AppearanceTexture(artwork.Texture,stage,null,artwork.PaletteKey).GetImage();
 			image.Convert(Image.Format.Rgba8);var data=image.GetData();
 			// Every alpha must be exactly 0 or 255 and at least one pixel must be opaque; partial
 			// alpha would leave halos around the body.
@@ -38,7 +38,7 @@ public partial class Spectator
 			// With no appearance the colour channels must equal the source byte for byte, so
 			// nothing is tinted without inherited genetics.
 			check(data.Where((_,index)=>index%4!=3).SequenceEqual(before.Where((_,index)=>index%4!=3)),"colores_originales_sin_genetica_inventada_"+id);
-			using var paintedImage=AppearanceTexture(artwork.Artwork,stage,clothed,artwork.Profile).GetImage();paintedImage.Convert(Image.Format.Rgba8);var painted=paintedImage.GetData();
+			using var paintedImage=AppearanceTexture(artwork.Texture,stage,clothed,artwork.PaletteKey).GetImage();paintedImage.Convert(Image.Format.Rgba8);var painted=paintedImage.GetData();
 			var allIrisPixels=true;var sourceWidth=source8.GetWidth();
 			foreach(var area in cell.GetProperty("eyes").EnumerateArray().Select(a=>a.EnumerateArray().Select(v=>v.GetInt32()).ToArray()))
 			{
@@ -61,7 +61,7 @@ public partial class Spectator
 			check(allIrisPixels,"dos_iris_heredados_visibles_en_el_recurso_"+id);
 			// Two calls with the same inputs must return the same texture object, so the painted
 			// palette is cached, not rebuilt.
-			check(AppearanceTexture(artwork.Artwork,stage,clothed,artwork.Profile)==AppearanceTexture(artwork.Artwork,stage,clothed,artwork.Profile),"paleta_reutilizada_"+id);
+			check(AppearanceTexture(artwork.Texture,stage,clothed,artwork.PaletteKey)==AppearanceTexture(artwork.Texture,stage,clothed,artwork.PaletteKey),"paleta_reutilizada_"+id);
 			// Only the three troll cells have a sampled foot pixel; the other cells use -1 to skip
 			// the skin check.
 			var feet=id switch{"adulto:troll"=>(x:100,y:474),"infancia:troll"=>(x:60,y:265),"vejez:troll"=>(x:185,y:274),_=>(x:-1,y:-1)};
@@ -83,12 +83,12 @@ public partial class Spectator
 			// Age 0 alongside the infancy stage shows the artwork follows the visible stage, not
 			// the private age.
 			var test=new Inhabitant{Race=race,ApparentStage="infancia",Age=0};
-			check(PersonArtwork(test).Kind=="infancia_v2","infancia_no_depende_de_edad_privada_"+race);
-			test.ApparentStage="adulto";test.ApparentElder=true;check(PersonArtwork(test).Kind=="vejez_v2","vejez_observable_sin_revelar_edad_"+race);
-			test.ApparentElder=false;check(PersonArtwork(test).Kind=="adulto_v2","contrato_anterior_conserva_aspecto_adulto_"+race);
+			check(PersonArtwork(test).PaletteKey=="infancia_v2","infancia_no_depende_de_edad_privada_"+race);
+			test.ApparentStage="adulto";test.ApparentElder=true;check(PersonArtwork(test).PaletteKey=="vejez_v2","vejez_observable_sin_revelar_edad_"+race);
+			test.ApparentElder=false;check(PersonArtwork(test).PaletteKey=="adulto_v2","contrato_anterior_conserva_aspecto_adulto_"+race);
 			// An explicit elder stage must keep full scale, so elders with hidden age are not
 			// shrunk.
-			test.ApparentStage="vejez";check(PersonArtwork(test).Kind=="vejez_v2"&&BodyScale(test)==1f,"contrato_r5_no_miniaturiza_ancianos_de_edad_oculta_"+race);
+			test.ApparentStage="vejez";check(PersonArtwork(test).PaletteKey=="vejez_v2"&&BodyScale(test)==1f,"contrato_r5_no_miniaturiza_ancianos_de_edad_oculta_"+race);
 		}
 	}
 	/// <summary>
@@ -282,4 +282,15 @@ public partial class Spectator
 		// Remove returns false when absent, so the same call toggles an item in or out.
 		var list=row.Kind=="equipo"?bundle.Equipment:row.Kind=="obra"?bundle.Works:bundle.Sheets;if(!list.Remove(row.Id))list.Add(row.Id);
 	}
+	/// <summary>
+	/// Coins travel as integer atoms. A million atoms to the coin keeps every atom visible in the
+	/// six-decimal edit format, so an edited amount round-trips exactly.
+	/// </summary>
+	private const long CurrencyAtomsPerCoin=1_000_000;
+	private static bool TryCoinInput(string text,out FixedAmount coins)=>FixedAmount.TryParse(text,CurrencyAtomsPerCoin,out coins);
+	/// <summary>Every material uses the same scale; a typed quantity must be above zero.</summary>
+	private static bool TryMaterialInput(string materialKey,string text,out ClientMaterialQuantity quantity){quantity=FixedAmount.TryParse(text,ClientMaterialQuantity.AtomsPerUnit,out var amount)&&amount.Atoms>0?new(){Atoms=amount.Atoms}:null;return quantity!=null;}
+	private ClientMaterialQuantity MaterialLimit(string materialKey,string amount)=>TryMaterialInput(materialKey,amount,out var limit)?limit:new();
+	private static string MaterialText(JsonElement quantity)=>ClientMaterialQuantity.Parse(quantity).ToString("0.##",System.Globalization.CultureInfo.InvariantCulture);
+	private static string MoneyText(JsonElement money)=>money.Deserialize<FixedAmount>().Format(CurrencyAtomsPerCoin,"0.##");
 }

@@ -89,6 +89,30 @@ public partial class Spectator : Node2D
         }
         return false;
     }
+    /// <summary>
+    /// Glyph mouse input. A left press inside GlyphArea opens a stroke of the selected symbol, and
+    /// every later pointer position inside the area extends it until the button is released.
+    /// Points are kept in glyph space (the inverse of Center); the stroke kind is what SubmitGlyph
+    /// reads: the circle is the ring, lines, double bars and points keep their names, and every
+    /// other symbol is a node. Events inside the area are consumed.
+    /// </summary>
+    private bool RpgPointer(InputEvent input)
+    {
+        var at = ((InputEventMouse)input).Position;
+        var point = at - GlyphArea.Position;
+        paint.Position = at;
+        if (input is InputEventMouseButton { ButtonIndex: MouseButton.Left } button)
+        {
+            var symbol = glyphPage * 4 + glyphSelected;
+            var name = GlyphSymbols().ElementAtOrDefault(symbol);
+            painting = button.Pressed && GlyphArea.HasPoint(at) ? [point] : null;
+            if (painting != null)
+                glyphStrokes.Add((name is "linea" or "doble_barra" or "punto" ? name : name == "circulo" ? "anillo" : "simbolo", painting, symbol));
+        }
+        else if (painting != null && GlyphArea.HasPoint(at) && painting[^1] != point)
+            painting.Add(point);
+        return GlyphArea.HasPoint(at);
+    }
     private void SubmitGlyph()
     {
         var effects = GlyphEffects();
@@ -99,6 +123,8 @@ public partial class Spectator : Node2D
         // Only symbols and rings count as nodes. Lines are turned into node pairs below by
         // snapping each end to the nearest node.
         var nodes = Enumerable.Range(0, strokes.Length).Where(i => strokes[i].kind is "simbolo" or "anillo").ToArray();
+        // A line end belongs to the node whose centre (the mean of its points) is closest.
+        int NearestNode(Vector2 end) => nodes.MinBy(i => (strokes[i].points.Aggregate(Vector2.Zero, (a, b) => a + b) / strokes[i].points.Count).DistanceSquaredTo(end));
         if (nodes.Length < 2)
         {
             playerMessage = "Dibuja fuente, elemento y salida, conectados por líneas."; return;
@@ -152,10 +178,12 @@ public partial class Spectator : Node2D
         }
         return points;
     }
+    // Server lines and UI keys go through Godot's translation catalogs; without one they read as sent.
+    private string LocalizeUi(string text) => Tr(text);
     private void DrawRpgPanels()
     {
         if (!Playing) return;
-        if (aimedSheet > 0) Text(new Vector2(12, 280), "Clic: objetivo · Enter: tú · Esc: cancelar", Gold, 10);
+        if (aimedSheet > 0) Text(new Vector2(12, Flag("inCombat") ? 234 : 280), "Clic: objetivo · Enter: tú · Esc: cancelar", Gold, 10);
         if (Flag("inCombat")) DrawTactics();
         else if (!glyphOpen && !journalOpen && aimedSheet == 0 && !actionsOpen && !AccountOpen && !choiceDetailsOpen) Text(new Vector2(12, 280),
             nurseryOverview ? "WASD / flechas: cámara · botón derecho: arrastrar · rueda: zoom · V: volver"
@@ -165,9 +193,12 @@ public partial class Spectator : Node2D
             Panel(new Rect2(45, 42, 550, 236));
             Text(new Vector2(60, 63), new[] { "TU MOCHILA", "TU CUERPO", "TU HISTORIA", "TUS OBLIGACIONES" }[journalTab], Gold, 14);
             var entries = new List<string>();
+            string Name(JsonElement value) => Readable(value.GetString()!);
+            string tx(JsonElement entry, string key) => LocalizeUi(entry.GetProperty(key).GetString()!);
             if (journalTab == 0)
             {
-                entries.AddRange([$"Dinero: {MoneyText(Journey.GetProperty("money"))} monedas", ..Journey.GetProperty("inventory").EnumerateArray().Select(Line)]);
+                entries.AddRange([$"Dinero: {MoneyText(Journey.GetProperty("money"))} monedas", ..Journey.GetProperty("inventory").EnumerateArray().Select(Line),
+                    ..Journey.GetProperty("sheets").EnumerateArray().Select(s => $"Pergamino #{s.GetProperty("id")}: {s.GetProperty("effect").GetString()}")]);
                 if (playerAccount.TryGetProperty("progression", out var equipmentProgression)
                     && equipmentProgression.ValueKind == JsonValueKind.Object
                     && equipmentProgression.TryGetProperty("equipment", out var equipped))
@@ -260,7 +291,7 @@ public partial class Spectator : Node2D
             // The account is rebuilt with a single hostile option. This sets up a real mismatch
             // with the visible "Retirarse" entry.
             var account = JsonSerializer.Deserialize<Dictionary<string, object>>(playerAccount.GetRawText())!;
-            account["options"] = new[] { new { key = "agredir:999", label = "Agredir", group = "Control de selección" } };
+            account["options"] = new[] { new { id = "agredir:999", label = "Agredir", group = "Control de selección" } };
             playerAccount = JsonSerializer.SerializeToElement(account);
             actionsOpen = true;
             AccountOpen = false;
