@@ -277,7 +277,7 @@ public partial class Spectator : Node2D
 		"rendirse" => "Rendirse",
 		"forzar_atacar" => "Forzar ataque",
 		"forzar_retirar" => "Forzar retirada",
-		_ => char.ToUpperInvariant(action[action.IndexOf(':') + 1]) + action[(action.IndexOf(':') + 2)..],
+		_ => char.ToUpperInvariant(action[0]) + action[1..],
 	};
 
 	private void SelectCombatAction(string action)

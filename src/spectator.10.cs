@@ -92,7 +92,7 @@ public partial class Spectator : Node2D
     /// <summary>
     /// Glyph mouse input. A left press inside GlyphArea opens a stroke of the selected symbol, and
     /// every later pointer position inside the area extends it until the button is released.
-    /// Points are kept in glyph space (the inverse of Center); the stroke kind is what SubmitGlyph
+    /// Points are kept in pixels from GlyphArea's corner, as DrawRpgPanels draws them; the stroke kind is what SubmitGlyph
     /// reads: the circle is the ring, lines, double bars and points keep their names, and every
     /// other symbol is a node. Events inside the area are consumed.
     /// </summary>
@@ -183,7 +183,7 @@ public partial class Spectator : Node2D
     private void DrawRpgPanels()
     {
         if (!Playing) return;
-        if (aimedSheet > 0) Text(new Vector2(12, Flag("inCombat") ? 234 : 280), "Clic: objetivo · Enter: tú · Esc: cancelar", Gold, 10);
+        if (aimedSheet > 0) Text(new Vector2(12, 280), "Clic: objetivo · Enter: tú · Esc: cancelar", Gold, 10);
         if (Flag("inCombat")) DrawTactics();
         else if (!glyphOpen && !journalOpen && aimedSheet == 0 && !actionsOpen && !AccountOpen && !choiceDetailsOpen) Text(new Vector2(12, 280),
             nurseryOverview ? "WASD / flechas: cámara · botón derecho: arrastrar · rueda: zoom · V: volver"

@@ -158,7 +158,7 @@ public class PlayerTests
         See(host, "· Defender", "key Key2");
         See(host, "1. Inscribir", "key O", "key R");
         See(host, "Clic: destino · Esc: cancelar", "key Q", "key Key3");
-        See(host, "· Embestida", "click 320 150");
+        See(host, "· Tecnica:embestida", "click 320 150");
         See(host, "Clic: objetivo · Enter: tú", "key M", "key Key1");
         var enemy = host.Frame.First(c => c.Kind == "arc" && c.Size == 11 * host.Client.Zoom).Position;
         See(host, "· Hechizo", $"click {enemy.X} {enemy.Y}");

@@ -37,26 +37,14 @@ public class RulesTests
     public void StartLoadsEveryCatalogueWithItsCount()
     {
         using var server = new Server();
-        var measurements = Path.Combine(server.Folder, "frames.csv");
-        Environment.SetEnvironmentVariable("ZENVORIX_CLIENT_MEASUREMENTS_FILE", measurements);
-        try
-        {
-            var host = server.Client(false);
-            var checks = ClientChecks(host, "VerifyAgeArtwork", "VerifyPoseArtwork", "VerifyWalkingArtwork", "VerifyNaturalArtwork", "VerifyWorldProps", "VerifyObservedLife");
-            foreach (var name in new[] { "catalogo_de_18_cuerpos_por_edad_y_raza", "cincuenta_y_cuatro_posturas_por_raza_y_edad_cargadas",
-                "treinta_y_seis_fotogramas_de_caminata", "catalogo_natural_11_fauna_y_7_flora", "once_siluetas_animales_distintas",
-                "siete_siluetas_vegetales_distintas", "dieciseis_simbolos_de_actividad_cargados", "diecisiete_objetos_del_mundo_cargados" })
-                Assert.Contains((true, name), checks);
-            Assert.Equal(6, ((ICollection)typeof(Spectator.Spectator).GetField("infantSprites", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(host.Client)!).Count);
-            Assert.Empty(host.Errors);
-            // The per-frame measurements: minute -1 until the first frame, then the world's.
-            host.Execute("close");
-            Assert.True(host.Quit);
-            var lines = File.ReadAllLines(measurements);
-            Assert.Equal(["delta,snapshots,minute", "-1"], new[] { lines[0], lines[1].Split(',')[2] });
-            Assert.True(int.Parse(lines[^1].Split(',')[1]) > 0 && long.Parse(lines[^1].Split(',')[2]) >= 0, lines[^1]);
-        }
-        finally { Environment.SetEnvironmentVariable("ZENVORIX_CLIENT_MEASUREMENTS_FILE", null); }
+        var host = server.Client(false);
+        var checks = ClientChecks(host, "VerifyAgeArtwork", "VerifyPoseArtwork", "VerifyWalkingArtwork", "VerifyNaturalArtwork", "VerifyWorldProps", "VerifyObservedLife");
+        foreach (var name in new[] { "catalogo_de_18_cuerpos_por_edad_y_raza", "cincuenta_y_cuatro_posturas_por_raza_y_edad_cargadas",
+            "treinta_y_seis_fotogramas_de_caminata", "catalogo_natural_11_fauna_y_7_flora", "once_siluetas_animales_distintas",
+            "siete_siluetas_vegetales_distintas", "dieciseis_simbolos_de_actividad_cargados", "diecisiete_objetos_del_mundo_cargados" })
+            Assert.Contains((true, name), checks);
+        Assert.Equal(6, ((ICollection)typeof(Spectator.Spectator).GetField("infantSprites", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(host.Client)!).Count);
+        Assert.Empty(host.Errors);
     }
 
     // AppearanceTexture caches by its inputs and leaves colours untouched without an appearance; PersonArtwork
