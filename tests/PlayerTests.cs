@@ -70,7 +70,7 @@ public class PlayerTests
         Assert.True(host.Client.Camera.X > camera.X);
         See(host, "3 Ver mundo [V]", "key V");
 
-        using var elsewhere = new Server("--account", Path.Combine(Server.Repo, "tests/Player/elsewhere.json"));
+        using var elsewhere = new Server("--account", Path.Combine(Server.Repo, "tests/fixtures/player/elsewhere.json"));
         var other = elsewhere.Client(true, "--player-only");
         See(other, "La cuenta ya está jugando en otra ventana.");
         using var lab = new Server("--start", "lab");
