@@ -36,7 +36,8 @@ public partial class Spectator : Node2D
             ClientTradeBundle receive = JsonSerializer.Deserialize<ClientTradeBundle>(offer.GetProperty("give").GetRawText(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
             // OpenAgency runs before the bundles are assigned so that any reset it performs on
             // tradeGive and tradeReceive does not overwrite the swapped contents.
-            OpenAgency("trueque", from, id, rev); tradeGive = give; tradeReceive = receive;
+            // The coins field shows the given coins, or Enter would commit its reset "0" over them.
+            OpenAgency("trueque", from, id, rev); tradeGive = give; tradeReceive = receive; agencyCoins.Text = give.Coins.Format(CurrencyAtomsPerCoin, "0.######");
         }
         if (index == 2) { SendPlayer("trueque_retirar", agencyOffer, 0, 0, "", "desaparecer", false, agencyRevision, null); CloseAgency(); }
         if (index == 3) CloseAgency();

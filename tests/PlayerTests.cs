@@ -90,7 +90,8 @@ public class PlayerTests
         See(host, "1/2", "click 477 74");
         See(host, "1. Comer", "key Down", "key Enter");
         See(host, "Come algo de tu mochila.", "key F");
-        Assert.True(host.Shows("1/1 · Q/R: leer"));
+        See(host, "2/2 · Q/R: leer", "key R");
+        See(host, "1/2 · Q/R: leer", "key Q");
         See(host, "Comer…", "key F", "key Key1");
         See(host, "Dormir…", "key Key2");
         Assert.True(Pressed(host, Key.Key3, "Confirmando…"));
@@ -163,7 +164,7 @@ public class PlayerTests
         var enemy = host.Frame.First(c => c.Kind == "arc" && c.Size == 11 * host.Client.Zoom).Position;
         See(host, "· Hechizo", $"click {enemy.X} {enemy.Y}");
         host.Type("key T", "key B");
-        Assert.True(host.Shows("T: Ugo · B: cabeza"));
+        Assert.True(host.Shows("T: Nerea · B: cabeza"));
         See(host, "· Venda", "key V");
         See(host, "Enter: inscribir · Esc", "key G");
         host.Type("click 250 90", "click 380 220", "key Enter", "wait 0.5");
@@ -199,6 +200,17 @@ public class PlayerTests
         See(host, "1. ✓ Madera · seca", "key Escape", "key Key2");
         See(host, "Revisión 1", "key Escape", "key E", "key Key1", "key Key1");
         See(host, "Trueque #1 aceptado con Nerea", "key Key1", "key I", "key Key3");
+        // Ugo's offer rejected; Carmen's countered, keeping the coins it asks, and withdrawn from the review.
+        See(host, "Recibo: 1 sal, 0 monedas", "key Escape", "key E", "key Key1", "key Key1");
+        host.Type("key Key3");
+        Assert.True(host.Until(() => !host.Shows("Confirmando…")));
+        See(host, "Recibo: 1 pan, 0 monedas", "key E", "key Key1", "key Key1");
+        See(host, "3. Retirar oferta anterior", "key Key2", "key Enter");
+        Assert.True(host.Shows("Entrego: 1 monedas"));
+        host.Type("key Key3");
+        Assert.True(host.Until(() => !host.Shows("Confirmando…")));
+        host.Type("key E");
+        Assert.False(host.Shows("Solicitudes cercanas"));
     }
 
     [Fact]

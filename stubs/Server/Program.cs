@@ -157,9 +157,10 @@ string Command(JsonNode c)
             break;
         case "accion" when action.StartsWith("agredir:"):
             acc["inCombat"] = true;
+            // Nerea, a witness, joins every fight as a second enemy.
             acc["combat"] = new JsonObject
             {
-                ["round"] = 1, ["enemies"] = new JsonArray(long.Parse(action[8..])), ["shortcuts"] = new JsonArray("atacar", "defender", "retirar"),
+                ["round"] = 1, ["enemies"] = new JsonArray(long.Parse(action[8..]), 12), ["shortcuts"] = new JsonArray("atacar", "defender", "retirar"),
                 ["catalog"] = new JsonArray(
                     new JsonObject { ["id"] = "esquivar", ["label"] = "Esquivar", ["available"] = true },
                     new JsonObject { ["id"] = "respirar", ["label"] = "Recuperar aliento", ["available"] = true },
