@@ -480,10 +480,8 @@ public partial class Spectator : Node2D
         ObserveVisibleLife(incoming, now);
         var sameWorld = Frame?.Summary.WorldId == incoming.Summary.WorldId;
         var sameRegion = Frame?.Region.Id == incoming.Region.Id;
-        // A new region opens on the chosen person, as on leaving a house, or else at its centre.
         if (!sameRegion)
-            Camera = incoming.People.Find(person => person.Id == Selected)?.Position
-                ?? new Vector2(incoming.Region.Width / 2f, incoming.Region.Height / 2f);
+            Camera = new Vector2(incoming.Region.Width / 2f, incoming.Region.Height / 2f);
         previous.Clear();
         // Positions to blend from are kept only when both world and region are unchanged;
         // otherwise people appear at their new place with no glide.

@@ -22,7 +22,7 @@ public partial class Spectator : Node2D {
         "albanil" => "albañil", _ => id.Replace('_', ' ') };
 
     string MenuStatusText() =>
-        queuedPlayerAction != null || playerPending != null && playerPendingKind is not ("latido" or "consulta") ? "Confirmando con el servidor…" :
+        playerPending != null ? "Confirmando con el servidor…" :
         Playing && (!connected || SnapshotAge > 5) ? "Sin conexión confirmada. Esperando al servidor…" :
         choiceChangedRequiresSelection && actionsOpen ? "Las opciones cambiaron. Elige de nuevo con ↑↓ o 1–4." :
         Playing && playerMessage == "Consulta tu cuenta para entrar al mundo." ? "Elige una opción. F permite consultar su detalle." :

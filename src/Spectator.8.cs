@@ -332,8 +332,8 @@ public partial class Spectator : Node2D
         if (!connected || SnapshotAge > 5)
             return "Sin conexión confirmada. Esperando al servidor…";
         // Background heartbeat and query commands do not show the "Confirmando…" status; only
-        // player orders do, sent or parked behind a query.
-        if (queuedPlayerAction != null || playerPending != null && playerPendingKind is not ("latido" or "consulta"))
+        // player orders do.
+        if (playerPending != null && playerPendingKind is not ("latido" or "consulta"))
             return "Confirmando…";
         if (playerMessageError) return playerMessage;
         if (Time.GetTicksMsec() / 1000d < mobilityNoticeUntil)

@@ -9,8 +9,8 @@ public sealed class TerritoryView{public int X{get;set;}public int Y{get;set;}pu
 public sealed class InteriorView{public long Id{get;set;}public List<TileView> Walls{get;set;}=new();public List<DoorView> Doors{get;set;}=new();}
 public class TileView{public int X{get;set;}public int Y{get;set;}}
 public sealed class DoorView:TileView{public bool Open{get;set;}}
-public sealed class DungeonView{public long Id{get;set;}public int X{get;set;}public int Y{get;set;}}
-public sealed class VesselView{public long Id{get;set;}public float X{get;set;}public float Y{get;set;}}
+public sealed class DungeonView{public int X{get;set;}public int Y{get;set;}}
+public sealed class VesselView{public float X{get;set;}public float Y{get;set;}}
 public sealed class FloraView{public string Species{get;set;}="";public float X{get;set;}public float Y{get;set;}}
 /// <summary>Indexes the exterior ground textures and colours, so the order is fixed.</summary>
 public enum Ground{Meadow,Woodland,Hill,Marsh}

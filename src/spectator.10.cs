@@ -197,8 +197,7 @@ public partial class Spectator : Node2D
             string tx(JsonElement entry, string key) => LocalizeUi(entry.GetProperty(key).GetString()!);
             if (journalTab == 0)
             {
-                entries.AddRange([$"Dinero: {MoneyText(Journey.GetProperty("money"))} monedas", ..Journey.GetProperty("inventory").EnumerateArray().Select(Line),
-                    ..Journey.GetProperty("sheets").EnumerateArray().Select(s => $"Pergamino #{s.GetProperty("id")}: {s.GetProperty("effect").GetString()}")]);
+                entries.AddRange([$"Dinero: {MoneyText(Journey.GetProperty("money"))} monedas", ..Journey.GetProperty("inventory").EnumerateArray().Select(Line)]);
                 if (playerAccount.TryGetProperty("progression", out var equipmentProgression)
                     && equipmentProgression.ValueKind == JsonValueKind.Object
                     && equipmentProgression.TryGetProperty("equipment", out var equipped))

@@ -1,4 +1,4 @@
-// Issue 7: every job the player's panels and hints offer, run by use (`--player-only`) against the server stand-in.
+// Every job the player's panels and hints offer, run by use (`--player-only`) against the server stand-in.
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -27,12 +27,13 @@ public class PlayerTests
         return host;
     }
 
-    // The frame drawn as the key goes down, before the server can have answered its order.
+    // The frames drawn from the key press until its order is sent, one at a time, so the answer cannot pass unseen.
     static bool Pressed(GameHost host, Key key, string text)
     {
         Input.ParseInputEvent(new InputEventKey { Pressed = true, Keycode = key, PhysicalKeycode = key });
         host.RunFrames(1);
         Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key });
+        for (var frames = 0; frames < 60 && !host.Shows(text); frames++) host.RunFrames(1);
         return host.Shows(text);
     }
 
@@ -45,7 +46,7 @@ public class PlayerTests
         Assert.True(none.Shows("Falta la cuenta local"));
         var host = server.Client(true, "--player-only");
         host.RunFrames(1);
-        Assert.True(host.Shows("Comprobando disponibilidad con el servidor"));
+        Assert.True(host.Shows("Confirmando con el servidor…"));
         See(host, "4. goblin · Jana");
         See(host, "1. orco · Ugo", "key R");
         See(host, "1. humano · Alba", "key R");
@@ -70,9 +71,12 @@ public class PlayerTests
         Assert.True(host.Client.Camera.X > camera.X);
         See(host, "3 Ver mundo [V]", "key V");
 
-        using var elsewhere = new Server("--account", Path.Combine(Server.Repo, "tests/fixtures/player/elsewhere.json"));
-        var other = elsewhere.Client(true, "--player-only");
+        // A second window on the account waits while this one plays, and may continue once it leaves.
+        var other = server.Client(true, "--player-only");
         See(other, "La cuenta ya está jugando en otra ventana.");
+        host.Type("key J", "key Key2");
+        Assert.True(host.Until(() => !host.Client.Playing));
+        See(other, "1. Continuar con tu personaje");
         using var lab = new Server("--start", "lab");
         var trial = lab.Client(true, "--player-only");
         See(trial, "1. Ensayar con un adulto · SOLO PRUEBA");
@@ -111,7 +115,7 @@ public class PlayerTests
         using var server = new Server("--start", "born");
         var host = Play(server);
         See(host, "madera: 12 · seca", "key I");
-        Assert.True(host.Shows("Dinero: 24 monedas") && host.Shows("Pergamino #1: chispa"));
+        Assert.True(host.Shows("Dinero: 24 monedas"));
         See(host, "Hambre leve", "key Key2");
         See(host, "Rango Pulso firme", "key Key3");
         Assert.True(host.Shows("Talentos: 1 puntos disponibles"));
@@ -146,7 +150,7 @@ public class PlayerTests
         Draw(275, 110, 390, 230);
         Assert.Equal(3, Strokes());
         // The server readies the sheet three seconds after the drawing starts.
-        See(host, "Pergamino #2: chispa", "wait 2", "key Enter", "key Escape", "key I");
+        See(host, "3. Lanzar chispa · 2 maná", "wait 2", "key Enter", "key Escape", "key E", "key Key4");
     }
 
     [Fact]

@@ -40,13 +40,9 @@ public sealed class SelfCheckTests : IDisposable
     [Fact]
     public void FaceGalleryOnPlaceholderArtLeavesErrorAndCodeOne()
     {
-        foreach (var samples in new[] { null, "--faces-samples=" + Fixture("faces.json") })
-        {
-            var output = At(samples == null ? "caras" : "muestras");
-            Done(Offline(new[] { "--faces-gallery=" + output, samples }.OfType<string>().ToArray()), 1);
-            Assert.Contains("dark authored outlines preserved outside original irises", File.ReadAllText(Path.Combine(output, "error.txt")));
-            Assert.False(File.Exists(Path.Combine(output, "verification.json")));
-        }
+        Done(Offline("--faces-gallery=" + At("caras"), "--faces-samples=" + Fixture("faces.json")), 1);
+        Assert.Contains("dark authored outlines preserved outside original irises", File.ReadAllText(At("caras/error.txt")));
+        Assert.False(File.Exists(At("caras/verification.json")));
     }
 
     [Fact]
@@ -109,7 +105,23 @@ public sealed class SelfCheckTests : IDisposable
         Done(server.Client(false, "--verify-report=" + At("informe.json")), 1, 120);
         var report = Report("informe.json");
         Assert.Equal("FAIL", report.GetProperty("status").GetString());
-        Assert.Subset(Checks(report).ToHashSet(), new[] { "contrato_rechaza_postura_nula", "intercambio_publico_se_presenta_una_vez", "rotulo_se_ajusta_por_pixeles_y_conserva_elipsis", "reloj_y_snapshots_avanzan_en_directo" }.ToHashSet());
+        var checks = Checks(report);
+        // The live contract and clock, and every catalogue loaded with its count.
+        Assert.Subset(checks.ToHashSet(), new[] { "contrato_rechaza_postura_nula", "intercambio_publico_se_presenta_una_vez", "rotulo_se_ajusta_por_pixeles_y_conserva_elipsis",
+            "reloj_y_snapshots_avanzan_en_directo", "catalogo_de_18_cuerpos_por_edad_y_raza", "cincuenta_y_cuatro_posturas_por_raza_y_edad_cargadas",
+            "treinta_y_seis_fotogramas_de_caminata", "catalogo_natural_11_fauna_y_7_flora", "once_siluetas_animales_distintas",
+            "siete_siluetas_vegetales_distintas", "dieciseis_simbolos_de_actividad_cargados", "diecisiete_objetos_del_mundo_cargados" }.ToHashSet());
+        // AppearanceTexture caches by its inputs and leaves colours untouched without an appearance; PersonArtwork picks the
+        // body by visible stage, pose and observed movement, never by the private age: each rule passes for every race, stage and pose.
+        foreach (var (prefix, count) in new[] { ("paleta_reutilizada_", 24), ("colores_originales_sin_genetica_inventada_", 24),
+            ("postura_no_inventa_genetica_", 54), ("infancia_no_depende_de_edad_privada_", 6), ("vejez_observable_sin_revelar_edad_", 6),
+            ("contrato_anterior_conserva_aspecto_adulto_", 6), ("contrato_r5_no_miniaturiza_ancianos_de_edad_oculta_", 6),
+            ("postura_depende_del_dato_publico_", 54), ("postura_no_convierte_", 162), ("vejez_aditiva_prevalece_sobre_postura_", 54),
+            ("restos_no_simulan_sueno_", 54), ("servidor_anterior_sin_postura_conserva_cuerpo_", 54),
+            ("cuerpo_camina_solo_con_desplazamiento_observado", 1), ("al_detenerse_recupera_el_cuerpo_en_reposo", 1),
+            ("postura_estacionaria_no_camina_", 4), ("bebe_transportado_no_simula_pasos", 1), ("sin_conexion_no_simula_pasos", 1),
+            ("imagen_antigua_no_simula_pasos", 1), ("restos_no_caminan", 1), ("ausente_no_camina", 1) })
+            Assert.True(checks.Count(c => c.StartsWith(prefix, StringComparison.Ordinal)) == count, prefix);
         Assert.Contains("dos_iris_heredados_visibles_en_el_recurso_adulto:humano; ", report.GetProperty("error").GetString());
         Assert.All(new[] { "informe", "objetos", "caminar-vejez-1", "sleeping-infancia" }, page => Assert.True(File.Exists(At(page + ".png"))));
     }

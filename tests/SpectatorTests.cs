@@ -212,7 +212,8 @@ public class SpectatorTests
         Assert.DoesNotContain(host.Frame, c => c.Kind == "texture" && c.Color.A < 1);
         host.Type("key F");
         Assert.True(host.Until(() => host.Client.Frame.Interior == null));
-        Assert.True(host.Client.Camera.DistanceTo(new Vector2(10, 12)) < 1);
+        // The outside is a new region: it opens at its centre.
+        Assert.True(host.Client.Camera.DistanceTo(new Vector2(20, 15)) < 1);
     }
 
     [Fact]

@@ -14,7 +14,6 @@ public enum Key : long
     A = 65, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
 }
 public enum MouseButton : long { Left = 1, Right = 2, WheelUp = 4, WheelDown = 5 }
-public enum MouseButtonMask : long { Right = 2 }
 
 public class InputEvent : Resource { }
 
@@ -29,9 +28,7 @@ public class InputEventKey : InputEvent
 
 public class InputEventMouse : InputEvent
 {
-    public MouseButtonMask ButtonMask { get; set; }
     public Vector2 Position { get; set; }
-    public Vector2 GlobalPosition { get; set; }
 }
 
 public class InputEventMouseButton : InputEventMouse

@@ -59,13 +59,13 @@ public sealed class GameHost
             case "wheel": Click(word[1] == "up" ? MouseButton.WheelUp : MouseButton.WheelDown, new Vector2(N(2), N(3))); break;
             case "drag":
                 Vector2 from = new(N(1), N(2)), to = new(N(3), N(4)), at = from;
-                Send(new InputEventMouseButton { ButtonIndex = MouseButton.Right, Pressed = true, Position = from, GlobalPosition = from });
+                Send(new InputEventMouseButton { ButtonIndex = MouseButton.Right, Pressed = true, Position = from });
                 for (var step = 1; step <= 10; step++)
                 {
                     var then = at; at = from.Lerp(to, step / 10f);
-                    Send(new InputEventMouseMotion { ButtonMask = MouseButtonMask.Right, Relative = at - then, Position = at, GlobalPosition = at });
+                    Send(new InputEventMouseMotion { Relative = at - then, Position = at });
                 }
-                Send(new InputEventMouseButton { ButtonIndex = MouseButton.Right, Position = to, GlobalPosition = to });
+                Send(new InputEventMouseButton { ButtonIndex = MouseButton.Right, Position = to });
                 break;
             case "type":
                 foreach (var c in line.TrimStart()[4..].TrimStart())
@@ -91,8 +91,8 @@ public sealed class GameHost
 
     void Click(MouseButton button, Vector2 at)
     {
-        Send(new InputEventMouseButton { ButtonIndex = button, Pressed = true, Position = at, GlobalPosition = at });
-        Send(new InputEventMouseButton { ButtonIndex = button, Position = at, GlobalPosition = at });
+        Send(new InputEventMouseButton { ButtonIndex = button, Pressed = true, Position = at });
+        Send(new InputEventMouseButton { ButtonIndex = button, Position = at });
     }
 
     // Each event reaches the client at the start of the next frame, one frame apart.

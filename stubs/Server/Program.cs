@@ -9,7 +9,7 @@ var cfg = app.Configuration;
 string Token(string key) => File.ReadAllText(cfg[key]).Trim();
 string admin = Token("admin-token-file"), player = Token("account-token-file");
 var world = JsonNode.Parse(File.ReadAllText(cfg["world"]));
-var acc = JsonNode.Parse(File.ReadAllText(cfg["account"] ?? Path.Combine(AppContext.BaseDirectory, "account.json")));
+var acc = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "account.json")));
 // Every birth is kept here; the account's "offers" is the filtered page of them.
 var births = acc["offers"].AsArray();
 acc.AsObject().Remove("offers");
@@ -17,6 +17,8 @@ acc.AsObject().Remove("offers");
 var started = File.GetLastWriteTimeUtc(cfg["admin-token-file"]);
 long minute0 = (long)world["summary"]["minute"], seq0 = (long)world["summary"]["sequence"], extra = 0;
 DateTime? readyAt = null;
+// The window session (X-Player-Session) that entered play; other windows wait until it leaves.
+string holder = null;
 var gate = new object();
 
 // Ten game minutes a real second: a day passes in 144 s.
@@ -157,10 +159,13 @@ string Command(JsonNode c)
             break;
         case "accion" when action.StartsWith("agredir:"):
             acc["inCombat"] = true;
-            // Nerea, a witness, joins every fight as a second enemy.
+            // The living people present within five tiles of an attacked person join as witnesses; an animal fights alone.
+            var victim = Person(long.Parse(action[8..]));
+            var witnesses = victim == null ? [] : Arr(world, "people").Where(p => p != victim && p != me && (bool)p["alive"] && (bool)p["present"]
+                && Math.Pow((double)p["x"] - (double)victim["x"], 2) + Math.Pow((double)p["y"] - (double)victim["y"], 2) <= 25).Select(p => (long)p["id"]);
             acc["combat"] = new JsonObject
             {
-                ["round"] = 1, ["enemies"] = new JsonArray(long.Parse(action[8..]), 12), ["shortcuts"] = new JsonArray("atacar", "defender", "retirar"),
+                ["round"] = 1, ["enemies"] = new JsonArray([long.Parse(action[8..]), .. witnesses.Select(w => (JsonNode)w)]), ["shortcuts"] = new JsonArray("atacar", "defender", "retirar"),
                 ["catalog"] = new JsonArray(
                     new JsonObject { ["id"] = "esquivar", ["label"] = "Esquivar", ["available"] = true },
                     new JsonObject { ["id"] = "respirar", ["label"] = "Recuperar aliento", ["available"] = true },
@@ -271,7 +276,7 @@ string Command(JsonNode c)
     return null;
 }
 
-string Reply()
+string Reply(string session)
 {
     if (readyAt < DateTime.UtcNow) acc["inscription"]["ready"] = true;
     // Incoming trades show as "Solicitudes cercanas" options with their revision.
@@ -287,8 +292,11 @@ string Reply()
     int rows = (int)acc["birthSelection"]["rowsPerPage"], page = (int)filter["page"];
     acc["birthSelection"]["count"] = match.Count;
     acc["offers"] = new JsonArray(match.Skip(page * rows).Take(rows).Union(births.Where(o => (bool)o["reservedByMe"])).Select(o => o.DeepClone()).ToArray());
-    string frame = Flag("inSession") ? Frame() : "null";
-    return $"{{\"account\":{acc.ToJsonString()},\"frame\":{frame},\"scenery\":{(Flag("inSession") && !Flag("canWalk") ? frame : "null")}}}";
+    // Another window sees the account playing elsewhere, without its frames.
+    var account = holder == null || holder == session ? acc : acc.DeepClone();
+    if (account != acc) { account["canEnter"] = false; account["inSession"] = false; }
+    string frame = Flag("inSession") && account == acc ? Frame() : "null";
+    return $"{{\"account\":{account.ToJsonString()},\"frame\":{frame},\"scenery\":{(!Flag("canWalk") ? frame : "null")}}}";
 }
 
 switch (cfg["start"])
@@ -301,18 +309,21 @@ switch (cfg["start"])
 bool Allowed(HttpRequest r, string token) => r.Headers.Authorization == "Bearer " + token;
 IResult Json(string body, int status = 200) => Results.Text(body, "application/json", null, status);
 app.MapGet("/observer/frame", (HttpRequest r) => { lock (gate) return Allowed(r, admin) ? Json(Frame()) : Results.Unauthorized(); });
-app.MapGet("/play/account", (HttpRequest r) => { lock (gate) return Allowed(r, player) ? Json(Reply()) : Results.Unauthorized(); });
+app.MapGet("/play/account", (HttpRequest r) => { lock (gate) return Allowed(r, player) ? Json(Reply(r.Headers["X-Player-Session"])) : Results.Unauthorized(); });
 app.MapPost("/play/command", async (HttpRequest r) =>
 {
     var body = await new StreamReader(r.Body).ReadToEndAsync();
     lock (gate)
     {
         if (!Allowed(r, player)) return Results.Unauthorized();
-        var refusal = Command(JsonNode.Parse(body, new JsonNodeOptions { PropertyNameCaseInsensitive = true }));
+        string session = r.Headers["X-Player-Session"];
+        var refusal = holder != null && holder != session ? "La cuenta ya está jugando en otra ventana."
+            : Command(JsonNode.Parse(body, new JsonNodeOptions { PropertyNameCaseInsensitive = true }));
+        holder = Flag("inSession") ? holder ?? session : null;
         // Reparsed so every number reads back as any numeric type.
         acc = JsonNode.Parse(acc.ToJsonString());
         world = JsonNode.Parse(world.ToJsonString());
-        return refusal == null ? Json(Reply()) : Json(new JsonObject { ["error"] = refusal }.ToJsonString(), 409);
+        return refusal == null ? Json(Reply(session)) : Json(new JsonObject { ["error"] = refusal }.ToJsonString(), 409);
     }
 });
 app.Run($"http://127.0.0.1:{cfg["port"]}");
