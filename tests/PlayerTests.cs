@@ -1,6 +1,4 @@
 // Every job the player's panels and hints offer, run by use (`--player-only`) against the server stand-in.
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using Godot;
 using Xunit;

@@ -19,6 +19,7 @@ long minute0 = (long)world["summary"]["minute"], seq0 = (long)world["summary"]["
 DateTime? readyAt = null;
 // The window session (X-Player-Session) that entered play; other windows wait until it leaves.
 string holder = null;
+bool Elsewhere(string session) => holder != null && holder != session;
 var gate = new object();
 
 // Ten game minutes a real second: a day passes in 144 s.
@@ -160,12 +161,13 @@ string Command(JsonNode c)
         case "accion" when action.StartsWith("agredir:"):
             acc["inCombat"] = true;
             // The living people present within five tiles of an attacked person join as witnesses; an animal fights alone.
-            var victim = Person(long.Parse(action[8..]));
+            long attacked = long.Parse(action[8..]);
+            var victim = Person(attacked);
             var witnesses = victim == null ? [] : Arr(world, "people").Where(p => p != victim && p != me && (bool)p["alive"] && (bool)p["present"]
-                && Math.Pow((double)p["x"] - (double)victim["x"], 2) + Math.Pow((double)p["y"] - (double)victim["y"], 2) <= 25).Select(p => (long)p["id"]);
+                && Math.Pow((double)p["x"] - (double)victim["x"], 2) + Math.Pow((double)p["y"] - (double)victim["y"], 2) <= 25).Select(p => (JsonNode)(long)p["id"]);
             acc["combat"] = new JsonObject
             {
-                ["round"] = 1, ["enemies"] = new JsonArray([long.Parse(action[8..]), .. witnesses.Select(w => (JsonNode)w)]), ["shortcuts"] = new JsonArray("atacar", "defender", "retirar"),
+                ["round"] = 1, ["enemies"] = new JsonArray([attacked, .. witnesses]), ["shortcuts"] = new JsonArray("atacar", "defender", "retirar"),
                 ["catalog"] = new JsonArray(
                     new JsonObject { ["id"] = "esquivar", ["label"] = "Esquivar", ["available"] = true },
                     new JsonObject { ["id"] = "respirar", ["label"] = "Recuperar aliento", ["available"] = true },
@@ -293,9 +295,10 @@ string Reply(string session)
     acc["birthSelection"]["count"] = match.Count;
     acc["offers"] = new JsonArray(match.Skip(page * rows).Take(rows).Union(births.Where(o => (bool)o["reservedByMe"])).Select(o => o.DeepClone()).ToArray());
     // Another window sees the account playing elsewhere, without its frames.
-    var account = holder == null || holder == session ? acc : acc.DeepClone();
-    if (account != acc) { account["canEnter"] = false; account["inSession"] = false; }
-    string frame = Flag("inSession") && account == acc ? Frame() : "null";
+    bool elsewhere = Elsewhere(session);
+    var account = elsewhere ? acc.DeepClone() : acc;
+    if (elsewhere) { account["canEnter"] = false; account["inSession"] = false; }
+    string frame = Flag("inSession") && !elsewhere ? Frame() : "null";
     return $"{{\"account\":{account.ToJsonString()},\"frame\":{frame},\"scenery\":{(!Flag("canWalk") ? frame : "null")}}}";
 }
 
@@ -317,7 +320,7 @@ app.MapPost("/play/command", async (HttpRequest r) =>
     {
         if (!Allowed(r, player)) return Results.Unauthorized();
         string session = r.Headers["X-Player-Session"];
-        var refusal = holder != null && holder != session ? "La cuenta ya está jugando en otra ventana."
+        var refusal = Elsewhere(session) ? "La cuenta ya está jugando en otra ventana."
             : Command(JsonNode.Parse(body, new JsonNodeOptions { PropertyNameCaseInsensitive = true }));
         holder = Flag("inSession") ? holder ?? session : null;
         // Reparsed so every number reads back as any numeric type.
