@@ -479,6 +479,9 @@ internal static class CharacterPalette
                         && appearance.Dressed
                         && Within(paintRegions.Clothing, x, y)
                         && PoseClothing(race, r, g, b);
+                    // Preserved gray hair is left unpainted instead of falling to skin or
+                    // clothing.
+                    hair &= !paintRegions.PreserveGrayHair;
                     // With references, each class is accepted only within its cutoff and the
                     // nearest one wins; ties favour skin, then hair, so exactly one class or none
                     // is chosen.

@@ -95,10 +95,11 @@ public partial class Spectator : Node2D
 			Require(GetViewport().GetTexture().GetImage().SavePng(capture) == Error.Ok, "captura_del_render_real");
 			// The ready file is written mid run so an outside process can learn that this client
 			// is live before the second client check.
+			var (readySnapshots, readyMinute) = (Snapshots, Frame.Summary.Minute);
 			File.WriteAllText(reportPath + ".ready.json", JsonSerializer.Serialize(Report("READY"), new JsonSerializerOptions { WriteIndented = true }));
-			// The second wait needs at least two new snapshots, so the world must keep running
-			// after the ready file exists.
-			await Until(() => Snapshots > firstSnapshots + 1 && Frame.Summary.Minute > firstMinute, "ambos_clientes_activos_simultaneamente");
+			// The second wait needs a new snapshot and a later minute than when the ready file was
+			// written, so the world must keep running after it exists.
+			await Until(() => Snapshots > readySnapshots && Frame.Summary.Minute > readyMinute, "ambos_clientes_activos_simultaneamente");
 			finalMinute = Frame.Summary.Minute;
 			if (playerOnly)
 			{

@@ -174,9 +174,9 @@ public partial class Spectator : Node2D
         JsonSerializer.Deserialize<T>(await SessionCommandFile.ReadAsync(path, attempts));
 
     /// <summary>
-    /// Loads a report page, then checks both detail variants. Each must contain the report title,
-    /// the server-reply heading and the state text, and every wrapped line must fit the 466-pixel
-    /// width that ChoiceDetailLines uses.
+    /// Loads a report page, then checks both detail variants. The overview must contain the report
+    /// title, the server-reply heading and the state text, and every wrapped line of both must fit
+    /// the 466-pixel width that ChoiceDetailLines uses.
     /// </summary>
     private async Task VerifyChoiceClarity(
         List<string> checks,
@@ -188,13 +188,14 @@ public partial class Spectator : Node2D
         // Both variants are built from the same state. The feedback-only view is opened first, and
         // the full view last, so the full view is what remains open.
         OpenChoiceDetails(true);
-        var overview = ChoiceDetailLines(choiceDetailText);
+        var overviewText = choiceDetailText;
+        var overview = ChoiceDetailLines(overviewText);
         OpenChoiceDetails();
         var englishDetail = ChoiceDetailLines(choiceDetailText);
         var passed = title is not null
-            && choiceDetailText.Contains(title)
-            && choiceDetailText.Contains("Respuesta del servidor")
-            && choiceDetailText.Contains(stateText!)
+            && overviewText.Contains(title)
+            && overviewText.Contains("Respuesta del servidor")
+            && overviewText.Contains(stateText!)
             && overview.All(line => TextWidth(line, 11) <= 466)
             && englishDetail.All(line => TextWidth(line, 11) <= 466);
         // A missing title is reported separately from a failed check.

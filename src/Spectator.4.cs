@@ -99,7 +99,7 @@ public partial class Spectator : Node2D
 		if (lamp != null) { var foot = lamp.Value; items.Add((foot.Y,()=>DrawValdeluzLamp(foot,darkness>0))); }
 		// When a Valdeluz lamp exists within 5 tiles to the left of the crossing lamp, the
 		// crossing lamp is skipped. It is also nulled so the darkness pass does not light it.
-		if (crossingLamp != null) { var bridgeFoot = crossingLamp.Value; if (lamp == null || bridgeFoot.X-lamp.Value.X>5) items.Add((bridgeFoot.Y,()=>DrawValdeluzLamp(bridgeFoot,darkness>0))); else crossingLamp = null; }
+		if (crossingLamp != null) { var bridgeFoot = crossingLamp.Value; if (lamp == null || bridgeFoot.X-lamp.Value.X is < 0 or > 5) items.Add((bridgeFoot.Y,()=>DrawValdeluzLamp(bridgeFoot,darkness>0))); else crossingLamp = null; }
 		// Everything collected above is painted in ascending world Y, so entries lower on screen
 		// cover those behind them. The small offsets set the order for equal rows: +.01 draws
 		// people after props on their row and +.02 draws houses after people.

@@ -158,14 +158,14 @@ public sealed partial class Spectator
 					// each.
 					var t = step / 8f;
 					var point = points[index] + (points[index + 1] - points[index]) * t;
-					// Adding 0.5 before dividing puts tile boundaries halfway between pixel
-					// centres, so a point at 31.4 falls in tile 0 and one at 31.6 in tile 1.
-					var podX = (int)Math.Floor((point.X + 0.5f) / ValdeluzTilePixels);
-					var podY = (int)Math.Floor((point.Y + 0.5f) / ValdeluzTilePixels);
+					// Points are in tiles; adding 0.5 puts tile boundaries halfway between tile
+					// centres, so a point at 0.4 falls in tile 0 and one at 0.6 in tile 1.
+					var podX = (int)Math.Floor(point.X + 0.5f);
+					var podY = (int)Math.Floor(point.Y + 0.5f);
 					if (podX < 0 || podX >= region.Width || podY < 0 || podY >= region.Height || podX == region.RiverX) continue;
 					Vector2 start = new(points[index].X, points[index].Y);
 					Vector2 end = new(points[index + 1].X, points[index + 1].Y);
-					Vector2 local = (point + new Vector2(0.5f, 0.5f)) / ValdeluzTilePixels - new Vector2(podX, podY);
+					Vector2 local = point + new Vector2(0.5f, 0.5f) - new Vector2(podX, podY);
 					// Segments are stored relative to the tile being stamped, which is the frame
 					// PaintTrail measures in.
 					var segment = (start - new Vector2(podX, podY), end - new Vector2(podX, podY));
@@ -201,7 +201,7 @@ public sealed partial class Spectator
 		using var image = Image.CreateEmpty(ValdeluzTilePixels, ValdeluzTilePixels, false, Image.Format.Rgba8);
 		// Pixel centres map to tile space from -0.5 to +0.5 around the tile index, matching the
 		// segment frame built in Leg.
-		Vector2 origin = new(position.X - .5f, position.Y - .5f);
+		Vector2 origin = new(-.5f, -.5f);
 		var laid = false;
 		for (var y = 0; y < ValdeluzTilePixels; y++)
 		for (var x = 0; x < ValdeluzTilePixels; x++)

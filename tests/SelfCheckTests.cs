@@ -41,7 +41,8 @@ public sealed class SelfCheckTests : IDisposable
     public void FaceGalleryOnPlaceholderArtLeavesErrorAndCodeOne()
     {
         Done(Offline("--faces-gallery=" + At("caras"), "--faces-samples=" + Fixture("faces.json")), 1);
-        Assert.Contains("dark authored outlines preserved outside original irises", File.ReadAllText(At("caras/error.txt")));
+        // The grey placeholder keeps its outlines (it has no dark pixels) but has no irises to colour.
+        Assert.Contains("inherited eye colour applied inside authored pupils", File.ReadAllText(At("caras/error.txt")));
         Assert.False(File.Exists(At("caras/verification.json")));
     }
 

@@ -44,6 +44,11 @@ public class SpectatorTests
         Assert.True(host.Client.DrawnPeople >= 6);
         Assert.Equal(42, host.Frame.Count(c => c.Kind == "line" && c.Color == new Color(.7f, .85f, .9f, .4f)));
         Assert.Contains(host.Frame, c => c.Kind == "rect" && c.Color.A == .24f);
+        // The path over the bridge is painted on the tiles beside the river, and drawn.
+        var trails = (System.Collections.Generic.Dictionary<Vector2I, Texture2D>)typeof(Spectator.Spectator)
+            .GetField("exteriorTrail", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(host.Client)!;
+        Assert.True(trails.TryGetValue(new Vector2I(21, 15), out var trail) && trails.ContainsKey(new Vector2I(23, 15)));
+        Assert.Contains(host.Frame, c => c.Texture == trail);
         host.Type("key N");
         // The same world an hour earlier is refused; another world is taken and starts afresh.
         server.Stop();
